@@ -1,0 +1,46 @@
+namespace MyDataDocs.Core;
+
+/// <summary>
+/// Where the app keeps its state. Everything is derived from one root, so a test (or a portable
+/// install) can point it elsewhere without touching the rest of the code.
+/// </summary>
+public sealed class AppPaths
+{
+    public string Root { get; }
+
+    public AppPaths(string? root = null)
+    {
+        // Only null selects the default under ApplicationData. An empty string is kept as the
+        // root.
+        Root = root ?? System.IO.Path.Combine(
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MyDataDocs");
+    }
+
+    public string ClientsFile => System.IO.Path.Combine(Root, "clients.json");
+    public string SettingsFile => System.IO.Path.Combine(Root, "settings.json");
+    public string AfmCacheFile => System.IO.Path.Combine(Root, "afm_names.json");
+    public string RequestsFile => System.IO.Path.Combine(Root, "requests.json");
+    public string DebtsFile => System.IO.Path.Combine(Root, "debts.json");
+    public string SentLogFile => System.IO.Path.Combine(Root, "sent.json");
+    public string LicenseFile => System.IO.Path.Combine(Root, "license.lic");
+
+    /// <summary>Where the debt PDFs are saved.</summary>
+    public string DebtsPdfFolder => System.IO.Path.Combine(
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "Οφειλές ΑΑΔΕ");
+
+    /// <summary>
+    /// Evaluated on every access, so logging moves to a new file each calendar month.
+    /// </summary>
+    public string LogFile => System.IO.Path.Combine(Root, "logs", $"log_{System.DateTime.Now:yyyyMM}.txt");
+
+    /// <summary>The WebView2 user-data folder.</summary>
+    public string WebViewDataFolder => System.IO.Path.Combine(
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        System.IO.Path.GetFileName(Root),
+        "WebView2");
+
+    /// <summary>Default place exports are written when the user has not chosen a folder.</summary>
+    public string DefaultExportFolder => System.IO.Path.Combine(
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
+        "myDATA Παραστατικά");
+}
