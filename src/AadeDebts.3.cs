@@ -1,3 +1,4 @@
+using System.Net;
 using HtmlAgilityPack;
 
 namespace MyDataDocs.Core;
@@ -17,7 +18,7 @@ public sealed class AadeDebtsClient : TaxisnetSession
         // Προστατευμένη αρχική σελίδα και σελίδα εισόδου, πριν από τις σελίδες οφειλών.
         await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get,
             "https://www1.aade.gr/taxisnet/mytaxisnet/protected/home.htm"), ct);
-        await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get, EntryUrl), ct);
+        await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get, LoginEntryUrl), ct);
         // Μένουν μόνο τα cookies της πύλης, μαζί με δύο που ορίζουμε εμείς.
         var jar = _jar.Filter(n =>
             n.StartsWith("OAMAuthnCookie", StringComparison.Ordinal) ||
@@ -100,13 +101,133 @@ public sealed class AadeDebtsClient : TaxisnetSession
             // If both pages report the same summary key, the regulated page is read second and its
             // value wins.
             foreach (var (k, v) in page.Summary) result.Summary[k] = v;
-            (regulated ? result.Regulated : result.Unregulated).AddRange(page.Debts.Select(d => d.Debt));
+            (regulated ? result.Regulated : result.Unregulated).AddRange(page.Debts.Select(d => d.Item));
             // This keeps the AFM from the first page that reported one.
             result.Afm ??= page.Afm;
             result.Warnings.AddRange(page.Warnings);
         }
         progress?.Report((100, "Ολοκλήρωση..."));
         return result;
+    }
+}
+
+/// <summary>
+/// A TAXISnet (GSIS) session: the sign-in, its cookies and the redirects between the AADE apps.
+/// The caller's HttpClient must follow no redirects and keep no cookies itself
+/// (AllowAutoRedirect = false, UseCookies = false): this class does both, so every cookie of the
+/// session, the sign-in's included, stays in its own jar.
+/// </summary>
+public abstract class TaxisnetSession
+{
+    /// <summary>More hops than this means a loop between the sign-in and the app.</summary>
+    private const int MaxHops = 20;
+
+    private readonly HttpClient _http;
+    protected CookieJar _jar = new();
+
+    protected TaxisnetSession(HttpClient http) => _http = http;
+
+    /// <summary>The page opened to sign in; the app behind it sends the browser to GSIS.</summary>
+    protected virtual string LoginEntryUrl => AadeDebts.Home;
+
+    /// <summary>
+    /// Sends the request with the jar's cookies and follows its redirects: GET after 301/302/303,
+    /// the same request after 307/308. Returns the final response with its body as text and bytes.
+    /// </summary>
+    protected async Task<(HttpResponseMessage Response, string Body, byte[] Bytes)> SendFollowAsync(
+        HttpRequestMessage request, CancellationToken ct)
+    {
+        var req = request;
+        for (int hop = 0; ; hop++)
+        {
+            var uri = req.RequestUri!;
+            req.Headers.Remove("Cookie");
+            var cookies = _jar.Header(uri);
+            if (cookies.Length > 0) req.Headers.TryAddWithoutValidation("Cookie", cookies);
+            HttpResponseMessage resp;
+            try { resp = await _http.SendAsync(req, ct); }
+            catch (HttpRequestException e) { throw new AadeApiException("Δεν έγινε σύνδεση με την ΑΑΔΕ: " + e.Message, e); }
+            catch (TaskCanceledException e) when (!ct.IsCancellationRequested)
+            { throw new AadeApiException("Η ΑΑΔΕ δεν απάντησε εγκαίρως.", e); }
+            if (resp.Headers.TryGetValues("Set-Cookie", out var set))
+                foreach (var c in set) _jar.Store(uri, c);
+
+            int code = (int)resp.StatusCode;
+            if (code is 301 or 302 or 303 or 307 or 308 && resp.Headers.Location is { } location)
+            {
+                if (hop >= MaxHops) throw new AadeApiException("Η ΑΑΔΕ έστειλε πάρα πολλές ανακατευθύνσεις.");
+                bool same = code is 307 or 308;
+                var next = new HttpRequestMessage(same ? req.Method : HttpMethod.Get, new Uri(uri, location));
+                if (same) next.Content = req.Content;
+                foreach (var h in req.Headers) next.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                resp.Dispose();
+                req = next;
+                continue;
+            }
+            var bytes = await resp.Content.ReadAsByteArrayAsync(ct);
+            return (resp, await resp.Content.ReadAsStringAsync(ct), bytes);
+        }
+    }
+
+    /// <summary>
+    /// TAXISnet sign-in through GSIS. False when the sign-in form comes back (wrong credentials);
+    /// true otherwise, also when the GSIS session still lasts and no form is shown.
+    /// </summary>
+    public async Task<bool> LoginAsync(string username, string password, CancellationToken ct)
+    {
+        var (resp, html, _) = await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get, LoginEntryUrl), ct);
+        var form = LoginForm(html);
+        if (form is null) return true;
+        var fields = new List<KeyValuePair<string, string>>();
+        foreach (var input in form.Descendants("input"))
+        {
+            var name = input.GetAttributeValue("name", "");
+            if (name.Length == 0 || name is "j_username" or "j_password") continue;
+            fields.Add(new(name, WebUtility.HtmlDecode(input.GetAttributeValue("value", ""))));
+        }
+        fields.Add(new("j_username", username));
+        fields.Add(new("j_password", password));
+        var action = new Uri(resp.RequestMessage?.RequestUri ?? new Uri(LoginEntryUrl),
+            WebUtility.HtmlDecode(form.GetAttributeValue("action", "")));
+        var (_, after, _) = await SendFollowAsync(
+            new HttpRequestMessage(HttpMethod.Post, action) { Content = new FormUrlEncodedContent(fields) }, ct);
+        return LoginForm(after) is null;
+    }
+
+    /// <summary>The form that holds the j_password field, if the page is a sign-in page.</summary>
+    private static HtmlNode? LoginForm(string html)
+    {
+        var doc = new HtmlDocument();
+        doc.LoadHtml(html);
+        return doc.DocumentNode.Descendants("form")
+            .FirstOrDefault(f => f.Descendants("input").Any(i => i.GetAttributeValue("name", "") == "j_password"));
+    }
+}
+
+/// <summary>The session's cookies, kept apart from HttpClient so a jar can be filtered or replaced.</summary>
+public sealed class CookieJar
+{
+    private readonly CookieContainer _cookies = new();
+
+    /// <summary>A new jar with only the cookies whose names pass.</summary>
+    public CookieJar Filter(Func<string, bool> keep)
+    {
+        var jar = new CookieJar();
+        foreach (Cookie c in _cookies.GetAllCookies())
+            if (keep(c.Name)) jar._cookies.Add(c);
+        return jar;
+    }
+
+    public void Set(string domain, string name, string value) => _cookies.Add(new Cookie(name, value, "/", domain));
+
+    /// <summary>The Cookie header for a request to uri; empty when no cookie goes there.</summary>
+    internal string Header(Uri uri) => _cookies.GetCookieHeader(uri);
+
+    /// <summary>One Set-Cookie of a response from uri. A cookie the container refuses is dropped.</summary>
+    internal void Store(Uri uri, string setCookie)
+    {
+        try { _cookies.SetCookies(uri, setCookie); }
+        catch (CookieException) { }
     }
 }
 

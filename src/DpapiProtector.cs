@@ -4,6 +4,13 @@ using System.Text;
 
 namespace MyDataDocs.Core;
 
+/// <summary>Protects the secrets kept in the app's files (keys, passwords).</summary>
+public interface ISecretProtector
+{
+    string Protect(string plain);
+    string Unprotect(string protectedBase64);
+}
+
 /// <summary>
 /// CurrentUser DPAPI. Only the same Windows user on the same machine can read the result.
 /// </summary>

@@ -5,6 +5,9 @@ using System.Net.Sockets;
 
 namespace MyDataDocs.Core;
 
+/// <summary>TLS from the first byte (465) or upgraded with STARTTLS (587).</summary>
+public enum SmtpSecurity { SslOnConnect, StartTls }
+
 /// <summary>
 /// Ρυθμίσεις αποστολής email. Μία για ΟΛΟΥΣ τους πελάτες.
 /// </summary>

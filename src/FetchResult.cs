@@ -17,3 +17,6 @@ public sealed class FetchResult
     /// </summary>
     public IEnumerable<DocRecord> All => Income.Concat(Expenses);
 }
+
+/// <summary>Which side(s) of myDATA a fetch asks for.</summary>
+public enum FetchSides { Both, IncomeOnly, ExpensesOnly }

@@ -1,5 +1,12 @@
 namespace MyDataDocs.Core;
 
+/// <summary>Where the library writes what it did. The caller hands one in; NullLog when it doesn't.</summary>
+public interface ILog
+{
+    void Info(string message);
+    void Error(string message, Exception? ex = null);
+}
+
 /// <summary>
 /// Καταγραφή σε αρχείο με αυτόματη λογοκρισία. Το αρχείο είναι απλό κείμενο —
 /// ο πελάτης μπορεί να το δει ανά πάσα στιγμή, και ο υποστηρικτής να το στείλει χωρίς

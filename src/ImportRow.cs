@@ -78,3 +78,10 @@ public sealed class ImportRow
 
     public override string ToString() => $"Γραμμή {RowNumber}: {Name} ({Afm})";
 }
+
+public enum ImportAction { Add, Update, Skip }
+
+public enum ImportStatus { Ok, Warning, Error }
+
+/// <summary>NotNeeded first: Validate turns the default into Pending once a row has myDATA keys.</summary>
+public enum MyDataCheck { NotNeeded, Pending, Ok, Unverified, AuthFailed }

@@ -57,6 +57,8 @@ public sealed class LicenseInfo
                                                                       m == "pdf" ? "myDATA (PDF)" : m));
 }
 
+public enum LicenseState { Missing, Invalid, WrongMachine, Expired, Valid }
+
 /// <summary>
 /// Η κατάσταση της άδειας μετά τον έλεγχο.
 /// </summary>

@@ -45,6 +45,12 @@ public sealed class ReportBrowserException : Exception
     public ReportBrowserException(string message, Exception? inner = null) : base(message, inner) { }
 }
 
+/// <summary>Ok first: a run that sets no status has succeeded.</summary>
+public enum ReportClientStatus { Ok, LoginFailed, Cancelled, Failed }
+
+/// <summary>Where the browser stands after a download: still on the reports, reloaded, or lost.</summary>
+public enum PageState { Ready, Reloaded, Failed }
+
 public sealed class ClientReportResult
 {
     public required string ClientName { get; init; }
@@ -94,4 +100,22 @@ public static class ReportPaths
     /// </summary>
     public static string PdfPath(string root, string clientName, YearMonth ym)
         => Path.Combine(ClientFolder(root, clientName), ym.Year.ToString(), $"{ym.Month:00}_{ym.Year}.pdf");
+}
+
+public static class FileNaming
+{
+    // What Windows refuses in a file or folder name.
+    private static readonly char[] Invalid = ['<', '>', ':', '"', '/', '\\', '|', '?', '*'];
+
+    /// <summary>
+    /// A client's name as a Windows file or folder name: forbidden and control characters become
+    /// '_', runs of spaces one space, and trailing dots or spaces go (Windows drops them). When no
+    /// letter or digit is left, the fallback.
+    /// </summary>
+    public static string Sanitize(string? name, string fallback)
+    {
+        var chars = (name ?? "").Select(c => char.IsControl(c) || Invalid.Contains(c) ? '_' : c).ToArray();
+        var s = string.Join(' ', new string(chars).Split(' ', StringSplitOptions.RemoveEmptyEntries)).TrimEnd('.', ' ');
+        return s.Any(char.IsLetterOrDigit) ? s : fallback;
+    }
 }

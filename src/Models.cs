@@ -129,3 +129,8 @@ public sealed class DocRecord
     /// </summary>
     public string SeriesNumber => string.IsNullOrWhiteSpace(Series) ? Number : Series + "-" + Number;
 }
+
+public enum DocSide { Income, Expense }
+
+/// <summary>None first: a new DocRecord has no PDF yet.</summary>
+public enum PdfState { None, Received, Downloaded, AlreadyExisted, NoUrl, NotPdf, Failed }

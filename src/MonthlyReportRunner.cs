@@ -1,5 +1,28 @@
 namespace MyDataDocs.Core;
 
+/// <summary>
+/// The browser that shows the AADE monthly reports page. The desktop program hands in its own
+/// (a WebView); the library only drives it.
+/// </summary>
+public interface IReportBrowser
+{
+    /// <summary>Forgets the previous client's session (cookies, pages).</summary>
+    Task ResetSessionAsync(CancellationToken ct);
+    /// <summary>False when TAXISnet refused the credentials.</summary>
+    Task<bool> LoginAsync(string username, string password, CancellationToken ct);
+    Task OpenReportsAsync(CancellationToken ct);
+    Task<PageState> EnsureOnReportsAsync(CancellationToken ct);
+    /// <summary>The year selector's options; null or empty when it could not be read.</summary>
+    Task<IReadOnlyList<SelectOption>?> GetYearOptionsAsync(CancellationToken ct);
+    Task SelectYearAsync(SelectOption year, CancellationToken ct);
+    Task<IReadOnlyList<SelectOption>?> GetMonthOptionsAsync(CancellationToken ct);
+    Task SelectMonthAsync(SelectOption month, CancellationToken ct);
+    /// <summary>Whether the selected month has a digital file to download.</summary>
+    Task<bool> HasDigitalFileAsync(CancellationToken ct);
+    /// <summary>Saves the selected month's file at path.</summary>
+    Task DownloadDigitalFileAsync(string path, CancellationToken ct);
+}
+
 public static class MonthlyReportRunner
 {
     /// <summary>
