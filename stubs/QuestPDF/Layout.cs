@@ -237,9 +237,12 @@ internal sealed class TableElement : Element
     public override void Draw(Ctx c, float x, float y, float w, float h)
     {
         var ws = Widths.Share(Columns, w);
+        bool first = true;
         foreach (var row in Rows())
         {
-            c.Breaks.Add(y);
+            // Above the first row lies only what holds the table, so no page ends there.
+            if (!first) c.Breaks.Add(y);
+            first = false;
             float rh = RowHeight(c, row, ws), cx = x;
             for (int k = 0; k < row.Length; k++)
             {
@@ -362,9 +365,10 @@ internal static class Pages
 
             var (from, to) = cuts[i];
             g.Save();
-            g.IntersectClip(new XRect(0, m + headerH - 1, pw, to - from + 2));
+            // Half a point either side keeps the lines drawn on a page's first and last edge.
+            g.IntersectClip(new XRect(0, m + headerH - 0.5, pw, to - from + 1));
             g.TranslateTransform(m, m + headerH - from);
-            foreach (var op in body.Ops.Where(o => o.Top <= to && o.Bottom >= from)) op.Draw(g);
+            foreach (var op in body.Ops.Where(o => o.Top < to + 0.5f && o.Bottom > from - 0.5f)) op.Draw(g);
             g.Restore();
 
             Place(g, page.FooterSlot, new Ctx(measure, page.Style, i + 1), m, ph - m - footerH, w, footerH);
