@@ -43,4 +43,76 @@ public sealed class ClientImportTests : IDisposable
         Assert.Equal(ImportStatus.Error, rows[1].Status);
         Assert.Contains("λάθος ΑΦΜ (9 ψηφία με ψηφίο ελέγχου)", rows[1].Errors);
     }
+
+    [Fact]
+    public void Template_columns_follow_the_options()
+    {
+        var plain = Filled(false, false);
+        var full = Filled(true, true);
+        using var a = new XLWorkbook(plain);
+        using var b = new XLWorkbook(full);
+
+        Assert.Equal(["ΑΦΜ", "Επωνυμία", "myDATA user_id", "Subscription Key", "Email"],
+            a.Worksheet(ClientImport.SheetName).Row(1).CellsUsed().Select(c => c.GetString()));
+        Assert.Equal(ClientImport.Headers, b.Worksheet(ClientImport.SheetName).Row(1).CellsUsed().Select(c => c.GetString()));
+        Assert.DoesNotContain(a.Worksheet("Οδηγίες").CellsUsed(), c => c.GetString().StartsWith("TAXIS"));
+        Assert.Contains(b.Worksheet("Οδηγίες").CellsUsed(), c => c.GetString().StartsWith("ΑΜΕ/ΑΜΚΑ: προαιρετικό"));
+    }
+
+    [Fact]
+    public void Numeric_cells_are_padded_or_refused()
+    {
+        var path = Filled(true, true,
+            [94014201d, "Αλφα", 12345d, "key", "", " ", 1234567890d, ""],
+            ["", "", "", "", "", "   ", "", ""]);
+
+        var row = Assert.Single(ClientImport.Read(path));
+        Assert.Equal("094014201", row.Afm);
+        Assert.Contains("ο ΑΦΜ ήταν αριθμός στο Excel, συμπληρώθηκαν μηδενικά μπροστά", row.ReadWarnings);
+        Assert.Equal(["η στήλη myDATA user_id πρέπει να είναι Κείμενο στο Excel (ο αριθμός μπορεί να έχασε μηδενικά)",
+                      "η στήλη ΑΜΕ/ΑΜΚΑ πρέπει να είναι Κείμενο (πιθανός ΑΜΚΑ χωρίς το 0)"], row.ReadErrors);
+        Assert.Equal("1234567890", row.Ame);
+
+        Assert.DoesNotContain(ClientImport.Read(path, readKeao: false)[0].ReadErrors, e => e.Contains("ΑΜΕ"));
+    }
+
+    [Fact]
+    public void Validate_flags_duplicates_half_pairs_and_existing_clients()
+    {
+        var rows = new List<ImportRow>
+        {
+            new() { RowNumber = 2, Afm = "094014201", Name = "Α", UserId = "u" },
+            new() { RowNumber = 3, Afm = "094014201", Name = "Α2", TaxisUsername = "t", TaxisPassword = "  " },
+            new() { RowNumber = 4, Afm = "090000045", Name = "Γ", TaxisUsername = "t", TaxisPassword = "p", AmeAmka = "12345678901" },
+        };
+        var existing = new List<ClientInfo> { new() { Afm = " 090000045 ", Name = "Γ παλιό" } };
+
+        ClientImport.Validate(rows, existing, updateExisting: false);
+        Assert.Equal(["ο ΑΦΜ υπάρχει και στις γραμμές 3", "myDATA: λείπει το Subscription Key"], rows[0].Errors);
+        Assert.Equal(["ο ΑΦΜ υπάρχει και στις γραμμές 2", "TAXIS: λείπει ο κωδικός"], rows[1].Errors);
+        Assert.Equal((ImportAction.Skip, ImportStatus.Warning, false), (rows[2].Action, rows[2].Status, rows[2].WillImport));
+        Assert.Equal(1, ClientImport.CountAfter(rows, existing.Count));
+
+        ClientImport.Validate(rows, existing, updateExisting: true);
+        Assert.Equal((ImportAction.Update, existing[0].Id), (rows[2].Action, rows[2].ExistingId));
+        Assert.Equal(2, rows[2].Warnings.Count);
+    }
+
+    [Fact]
+    public void Apply_adds_new_clients_and_updates_only_filled_fields()
+    {
+        var old = new ClientInfo { Afm = "090000045", Name = "Γ", UserId = "old-u", SubscriptionKey = "old-k", Emails = "old@x.gr" };
+        var clients = new List<ClientInfo> { old };
+        var rows = new List<ImportRow>
+        {
+            new() { RowNumber = 2, Afm = "094014201", Name = "Νέος", UserId = "u", SubscriptionKey = "k", AmeAmka = "12345678901", Email = "a@b.gr; bad" },
+            new() { RowNumber = 3, Afm = "090000045", Name = "Γ ΕΠΕ", TaxisUsername = "t", TaxisPassword = "p" },
+        };
+        ClientImport.Validate(rows, clients, updateExisting: true);
+
+        Assert.Equal((1, 1), ClientImport.Apply(rows, clients));
+        Assert.Equal(("Γ ΕΠΕ", "old-u", "t", "p", "old@x.gr"), (old.Name, old.UserId, old.TaxisUsername, old.TaxisPassword, old.Emails));
+        var added = clients[1];
+        Assert.Equal(("Νέος", "12345678901", "", "a@b.gr"), (added.Name, added.Amka, added.Ame, added.Emails));
+    }
 }

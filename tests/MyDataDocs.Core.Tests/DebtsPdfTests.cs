@@ -59,4 +59,69 @@ public sealed class DebtsPdfTests : IDisposable
         Assert.Contains("28/02/2025", text);
         Assert.Contains("Σελ. 1", text);
     }
+
+    [Fact]
+    public void Save_without_debts_says_so()
+    {
+        var path = Path.Combine(_dir, "none.pdf");
+        DebtsPdf.Save(new DebtsResult(), Client, path);
+        Assert.Contains("ΔΕΝ ΥΠΑΡΧΟΥΝ ΑΠΟΘΗΚΕΥΜΕΝΕΣ ΟΦΕΙΛΕΣ ΠΡΟΣ ΤΟ ΔΗΜΟΣΙΟ", Text(path));
+    }
+
+    internal static KeaoResult Keao()
+    {
+        var agency = new KeaoAgency
+        {
+            Amo = "0123", Description = "Ληξιπρόθεσμο - ΙΚΑ - ΙΚΑ", DebtorId = "KEAO-777", CovidCode = "CV-9",
+            ChargesSummary = { ["Χρέωση:"] = 900m, ["Υπόλοιπο:"] = 450m },
+            CreditsSummary = { ["Συνολικό Ποσό"] = 50m },
+            Charges = { new KeaoCharge { Date = "10/01/2024", Document = "ΑΠΔ-1223", Charge = 900m, Balance = 450m } },
+            Credits = { new KeaoCredit { Date = "15/02/2024", Document = "Είσπραξη", MoveCode = "K1", Total = 50m } },
+            Settlements =
+            {
+                new KeaoSettlement
+                {
+                    Decision = "ΡΥΘ-55", Type = "120 δόσεων", Status = "Ενεργή", Total = 200m,
+                    Installments =
+                    {
+                        new KeaoInstallment { No = "1", Due = "31/01/2025", Amount = 100m, Paid = 100m },
+                        new KeaoInstallment { No = "2", Due = "28/02/2099", Amount = 100m, Balance = 100m },
+                    },
+                },
+            },
+        };
+        var result = new KeaoResult { Agencies = { agency } };
+        result.BuildItems();
+        return result;
+    }
+
+    [Fact]
+    public void SaveKeao_writes_the_agency_its_charges_credits_and_settlement()
+    {
+        var path = Path.Combine(_dir, "keao.pdf");
+        DebtsPdf.SaveKeao(Keao(), Client, path);
+
+        var text = Text(path);
+        Assert.Contains("ΟΦΕΙΛΕΣ ΠΡΟΣ ΤΟ ΔΗΜΟΣΙΟ (Κ.Ε.Α.Ο) - Αλφα ΑΕ - 094014201", text);
+        Assert.Contains("ΙΚΑ - 0123", text);
+        Assert.Contains("KEAO-777", text);
+        Assert.Contains("ΑΠΔ-1223", text);
+        Assert.Contains("Είσπραξη", text);
+        Assert.Contains("ΡΥΘ-55", text);
+        Assert.Contains("Εκκρεμεί", text);
+        Assert.Contains("Γενικό Σύνολο", text);
+        Assert.Contains("Σελ. 1", text);
+    }
+
+    [Fact]
+    public void File_names_drop_what_windows_refuses()
+    {
+        var client = new ClientInfo { Name = "Α/Β: \"Ο.Ε.\"?" };
+        var r = new DebtsResult { FetchedAt = new DateTime(2025, 3, 4) };
+
+        Assert.Equal("Οφειλές ΑΑΔΕ Α_Β_ _Ο.Ε.__ 2025-03-04.pdf", DebtsPdf.FileName(client, r));
+        Assert.Equal("Οφειλές ΚΕΑΟ Α_Β_ _Ο.Ε.__ 2025-03-04.pdf",
+            DebtsPdf.KeaoFileName(client, new KeaoResult { FetchedAt = r.FetchedAt }));
+        Assert.Equal("Πελάτης", Path.GetFileName(ReportPaths.ClientFolder("/r", " ?*. ")));
+    }
 }
