@@ -1,0 +1,18 @@
+// Part of the AADE stand-in (see Program.cs): which address answers what.
+namespace MyDataDocs.Stubs;
+
+internal static class Routes
+{
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/mylogin/login.jsp", SignIn.Page);
+        app.MapPost("/mylogin/login.jsp", SignIn.Post);
+
+        const string info = "/taxisnet/info/protected/";
+        app.MapGet("/taxisnet/mytaxisnet/protected/home.htm", DebtsPages.Home);
+        app.MapGet(info + "displayDebtInfoAndPay.htm", (HttpContext c, StubState s) => DebtsPages.Page(c, s, false));
+        app.MapGet(info + "displayArrangementInfoAndPay.htm", (HttpContext c, StubState s) => DebtsPages.Page(c, s, true));
+        app.MapGet(info + "displayDebtPaymentCode.htm", (HttpContext c, StubState s) => DebtsPages.Code(c, s, false));
+        app.MapGet(info + "displayArrangementCode.htm", (HttpContext c, StubState s) => DebtsPages.Code(c, s, true));
+    }
+}

@@ -1,0 +1,67 @@
+// Part of the AADE stand-in (see Program.cs): its data file.
+using System.Globalization;
+using System.Text.Json;
+
+namespace MyDataDocs.Stubs;
+
+public sealed class StubData
+{
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    public List<Taxpayer> Taxpayers { get; set; } = [];
+
+    public static StubData Load(string path) =>
+        JsonSerializer.Deserialize<StubData>(File.ReadAllText(path), Json) ?? new();
+
+    public Taxpayer? ByAfm(string afm) => Taxpayers.FirstOrDefault(t => t.Afm == afm);
+
+    public Taxpayer? ByLogin(string? user, string? password) =>
+        Taxpayers.FirstOrDefault(t => t.TaxisUser == user && t.TaxisPassword == password);
+
+    /// <summary>An amount as the Greek pages write it: 1.234,50.</summary>
+    public static string Amount(decimal d) => d.ToString("#,##0.00", CultureInfo.GetCultureInfo("el-GR"));
+}
+
+public sealed class Taxpayer
+{
+    public string Afm { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string TaxisUser { get; set; } = "";
+    public string TaxisPassword { get; set; } = "";
+    public List<Debt> Debts { get; set; } = [];
+}
+
+/// <summary>A debt to AADE; a regulated one belongs to an arrangement and has installments.</summary>
+public sealed class Debt
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Due { get; set; } = "";
+    public decimal Amount { get; set; }
+    public decimal Surcharges { get; set; }
+    public string PaymentCode { get; set; } = "";
+    public bool Regulated { get; set; }
+    public string Arrangement { get; set; } = "";
+    public Discount? Discount { get; set; }
+    public List<Installment> Installments { get; set; } = [];
+
+    public decimal Total => Amount + Surcharges;
+    /// <summary>What is left to pay: the unpaid installments, or the whole debt without them.</summary>
+    public decimal Remaining => Installments.Count == 0 ? Total : Installments.Sum(i => i.Amount - i.Paid);
+    public bool Overdue => DateTime.TryParseExact(Due, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+                           && d < DateTime.Today;
+}
+
+public sealed class Discount
+{
+    public string Until { get; set; } = "";
+    public decimal Amount { get; set; }
+}
+
+public sealed class Installment
+{
+    public int No { get; set; }
+    public string Due { get; set; } = "";
+    public decimal Amount { get; set; }
+    public decimal Paid { get; set; }
+}
