@@ -23,22 +23,20 @@ public static class DocService
         IReadOnlyList<MyDataPage> transmitted = Array.Empty<MyDataPage>();
         IReadOnlyList<MyDataPage> received = Array.Empty<MyDataPage>();
 
-        // Income is fetched for Both and IncomeOnly, and expenses for Both and ExpensesOnly. A
-        // side that is not fetched stays an empty page list.
-        if (sides != FetchSides.ExpensesOnly)
-        {
-            progress?.Report($"{client.Name}: έσοδα…");
-            transmitted = await api.RequestAllAsync("RequestTransmittedDocs", from, to, ct, progress);
-        }
+        // Transmitted documents are fetched for every side, as those of an expense type are the
+        // client's own expenses; received ones for Both and ExpensesOnly. A side that is not
+        // fetched stays an empty page list.
+        progress?.Report($"{client.Name}: έσοδα…");
+        transmitted = await api.RequestAllAsync("RequestTransmittedDocs", from, to, ct, progress);
         if (sides != FetchSides.IncomeOnly)
         {
             progress?.Report($"{client.Name}: έξοδα…");
             received = await api.RequestAllAsync("RequestDocs", from, to, ct, progress);
         }
         var result = Build(client, from, to, transmitted, received);
-        // Transmitted documents of an expense type go to Expenses even on the income call, so they
-        // are removed here to keep an income-only result free of expenses.
+        // Each partial result holds only its own side, so Merge can put the two back together.
         if (sides == FetchSides.IncomeOnly) result.Expenses.Clear();
+        if (sides == FetchSides.ExpensesOnly) result.Income.Clear();
         return result;
     }
 

@@ -128,9 +128,14 @@ public sealed class MyDataClient
                     ? " (Έλεγχος: Base URL + User-id σε πεζούς ελληνικούς χαρακτήρες + Subscription Key — στο dev περιβάλλον απαιτείται VPN)"
                     : "";
                 // Non-transient statuses fail on the first try. Transient ones fail once the last
-                // attempt is used.
+                // attempt is used. Refused credentials and throttling get their own exceptions.
                 if (!transient || attempt >= MaxAttempts - 1)
-                    throw new MyDataException($"{(int)resp.StatusCode} {resp.ReasonPhrase} — {Short(body)}{detail}");
+                    throw (int)resp.StatusCode switch
+                    {
+                        401 or 403 => new MyDataAuthException((int)resp.StatusCode),
+                        429 => new MyDataRateLimitException(429),
+                        _ => new MyDataException($"{(int)resp.StatusCode} {resp.ReasonPhrase} — {Short(body)}{detail}"),
+                    };
 
                 // attempt + 2 is the 1-based number of the next attempt.
                 _log.Error($"{endpoint}: προσωρινό σφάλμα {(int)resp.StatusCode}, προσπάθεια {attempt + 2}/{MaxAttempts}");

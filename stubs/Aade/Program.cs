@@ -58,10 +58,8 @@ public sealed class StubServer : IAsyncDisposable
                    ?? Path.Combine(AppContext.BaseDirectory, "data.json");
         await using var server = await StartAsync(StubData.Load(file), args.Where(a => a != file).ToArray());
         Console.WriteLine($"Stand-in on {server.Address} with {file}");
-        var done = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => done.TrySetResult();
-        await done.Task;
+        // Until Ctrl+C or SIGTERM.
+        await server._app.WaitForShutdownAsync();
     }
 }
 

@@ -14,5 +14,10 @@ internal static class Routes
         app.MapGet(info + "displayArrangementInfoAndPay.htm", (HttpContext c, StubState s) => DebtsPages.Page(c, s, true));
         app.MapGet(info + "displayDebtPaymentCode.htm", (HttpContext c, StubState s) => DebtsPages.Code(c, s, false));
         app.MapGet(info + "displayArrangementCode.htm", (HttpContext c, StubState s) => DebtsPages.Code(c, s, true));
+
+        app.MapGet("/myDATA/RequestTransmittedDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, true));
+        app.MapGet("/myDATA/RequestDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, false));
+        app.MapGet("/provider/{uid}", (StubState s, string uid) => MyDataApi.Provider(s, uid, false));
+        app.MapGet("/provider/{uid}/pdf", (StubState s, string uid) => MyDataApi.Provider(s, uid, true));
     }
 }

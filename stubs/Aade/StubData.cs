@@ -9,6 +9,8 @@ public sealed class StubData
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public List<Taxpayer> Taxpayers { get; set; } = [];
+    /// <summary>myDATA documents, each seen by its issuer (transmitted) and its counterpart (received).</summary>
+    public List<Document> Documents { get; set; } = [];
 
     public static StubData Load(string path) =>
         JsonSerializer.Deserialize<StubData>(File.ReadAllText(path), Json) ?? new();
@@ -29,6 +31,29 @@ public sealed class Taxpayer
     public string TaxisUser { get; set; } = "";
     public string TaxisPassword { get; set; } = "";
     public List<Debt> Debts { get; set; } = [];
+    /// <summary>The myDATA REST credentials (aade-user-id and subscription key).</summary>
+    public string MyDataUser { get; set; } = "";
+    public string MyDataKey { get; set; } = "";
+}
+
+public sealed class Document
+{
+    public string Mark { get; set; } = "";
+    public string Uid { get; set; } = "";
+    public string Issuer { get; set; } = "";
+    public string? IssuerName { get; set; }
+    public string Counterpart { get; set; } = "";
+    public string? CounterpartName { get; set; }
+    public string Type { get; set; } = "";
+    public string Series { get; set; } = "";
+    public string Aa { get; set; } = "";
+    public string Date { get; set; } = "";
+    public decimal Net { get; set; }
+    public decimal Vat { get; set; }
+    public decimal Withheld { get; set; }
+    public string? CancelledBy { get; set; }
+    /// <summary>What the provider's link gives: "pdf", "html", or null for no link.</summary>
+    public string? Link { get; set; }
 }
 
 /// <summary>A debt to AADE; a regulated one belongs to an arrangement and has installments.</summary>
