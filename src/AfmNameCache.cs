@@ -81,6 +81,41 @@ public sealed class AfmNameResolver
     }
 
     /// <summary>
+    /// Fills in the documents' missing counterpart names: from the cache, else from ΓΓΠΣ, asking
+    /// each AFM once with a short pause between asks. An error for one AFM is logged and the
+    /// asking goes on; a fatal one (credentials, limits) stops it and is kept in LastWarning. The
+    /// names found are cached, and the cache saved, either way.
+    /// </summary>
+    public async Task ResolveAsync(IReadOnlyList<DocRecord> docs, CancellationToken ct = default)
+    {
+        LastWarning = null;
+        var missing = docs.Where(d => string.IsNullOrWhiteSpace(d.CounterpartName)).ToList();
+        var ask = missing.Where(NeedsAsk).Select(d => d.CounterpartAfm).Distinct().ToList();
+        for (var i = 0; i < ask.Count; i++)
+        {
+            // The registry limits how fast one user may ask.
+            if (i > 0) await _delay(TimeSpan.FromMilliseconds(500), ct);
+            try
+            {
+                var name = await _lookup(ask[i], ct);
+                if (!string.IsNullOrWhiteSpace(name)) _cache.Set(ask[i], name);
+            }
+            catch (GsisException ex)
+            {
+                _log.Error($"ΓΓΠΣ: ΑΦΜ {ask[i]}", ex);
+                if (ex.IsFatal)
+                {
+                    LastWarning = ex.Message;
+                    break;
+                }
+            }
+        }
+        _cache.Save();
+        foreach (var d in missing)
+            if (_cache.TryGet(d.CounterpartAfm, out var name)) d.CounterpartName = name;
+    }
+
+    /// <summary>
     /// Greek AFM check: nine digits, the 9th being the check digit over the first
     /// eight (weights 2^8 … 2^1, then % 11 % 10).
     /// </summary>

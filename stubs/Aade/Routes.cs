@@ -18,6 +18,7 @@ internal static class Routes
         app.MapGet("/myDATA/RequestTransmittedDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, true));
         app.MapGet("/myDATA/RequestDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, false));
         app.MapGet("/provider/{uid}", (StubState s, string uid) => MyDataApi.Provider(s, uid, false));
+        app.MapPost("/wsaade/RgWsPublic2/RgWsPublic2", RegistryService.Call);
         app.MapGet("/provider/{uid}/pdf", (StubState s, string uid) => MyDataApi.Provider(s, uid, true));
     }
 }

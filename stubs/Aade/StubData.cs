@@ -11,6 +11,7 @@ public sealed class StubData
     public List<Taxpayer> Taxpayers { get; set; } = [];
     /// <summary>myDATA documents, each seen by its issuer (transmitted) and its counterpart (received).</summary>
     public List<Document> Documents { get; set; } = [];
+    public Registry Registry { get; set; } = new();
 
     public static StubData Load(string path) =>
         JsonSerializer.Deserialize<StubData>(File.ReadAllText(path), Json) ?? new();
@@ -22,6 +23,14 @@ public sealed class StubData
 
     /// <summary>An amount as the Greek pages write it: 1.234,50.</summary>
     public static string Amount(decimal d) => d.ToString("#,##0.00", CultureInfo.GetCultureInfo("el-GR"));
+}
+
+/// <summary>The GSIS registry's one user and the names it holds beside the taxpayers'.</summary>
+public sealed class Registry
+{
+    public string User { get; set; } = "";
+    public string Password { get; set; } = "";
+    public Dictionary<string, string> Names { get; set; } = [];
 }
 
 public sealed class Taxpayer
