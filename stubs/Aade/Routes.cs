@@ -15,6 +15,16 @@ internal static class Routes
         app.MapGet(info + "displayDebtPaymentCode.htm", (HttpContext c, StubState s) => DebtsPages.Code(c, s, false));
         app.MapGet(info + "displayArrangementCode.htm", (HttpContext c, StubState s) => DebtsPages.Code(c, s, true));
 
+        app.MapGet("/saadekef/eticketaade", RequestsApi.Entry);
+        app.MapGet("/saadekef/eticketaade/api/amsmsg/getUser", RequestsApi.GetUser);
+        app.MapPost("/saadekef/eticketaade/api/amsmsg/filterMessages", RequestsApi.Filter);
+
+        const string monthly = MonthlyApi.App + "webresources/monthlyreport/";
+        app.MapGet(MonthlyApi.App, MonthlyApi.Entry);
+        app.MapGet(monthly + "getToken", MonthlyApi.Token);
+        foreach (var action in new[] { "getuserdata", "getEtos", "getPrintPDF" })
+            app.MapPost(monthly + action, (HttpContext c, StubState s) => MonthlyApi.Call(c, s, action));
+
         app.MapGet("/myDATA/RequestTransmittedDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, true));
         app.MapGet("/myDATA/RequestDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, false));
         app.MapGet("/provider/{uid}", (StubState s, string uid) => MyDataApi.Provider(s, uid, false));

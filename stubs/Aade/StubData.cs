@@ -43,6 +43,24 @@ public sealed class Taxpayer
     /// <summary>The myDATA REST credentials (aade-user-id and subscription key).</summary>
     public string MyDataUser { get; set; } = "";
     public string MyDataKey { get; set; } = "";
+    public List<AadeRequest> Requests { get; set; } = [];
+    /// <summary>The months with a monthly report, as yyyy-MM.</summary>
+    public List<string> MonthlyReports { get; set; } = [];
+}
+
+/// <summary>A request the taxpayer sent to AADE, with AADE's answer once given.</summary>
+public sealed class AadeRequest
+{
+    public string MessageId { get; set; } = "";
+    public string CaseNumber { get; set; } = "";
+    public string Subject { get; set; } = "";
+    public string Group { get; set; } = "";
+    public string Department { get; set; } = "";
+    public string Submitted { get; set; } = "";
+    public string Updated { get; set; } = "";
+    public string Status { get; set; } = "";
+    public string Message { get; set; } = "";
+    public string Answer { get; set; } = "";
 }
 
 public sealed class Document
