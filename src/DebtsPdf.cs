@@ -290,7 +290,8 @@ public static class DebtsPdf
         };
     }
 
-    private static decimal Cs(KeaoAgency a, string k) => a.CreditsSummary.TryGetValue(k, out decimal v) ? v : 0;
+    // The credits summary is keyed by the page's labels, which end in ':'.
+    private static decimal Cs(KeaoAgency a, string k) => a.CreditsSummary.TryGetValue(k + ":", out decimal v) ? v : 0;
 
     private static List<(string, decimal)> SettlementsBox(KeaoAgency a)
     {

@@ -69,6 +69,8 @@ public sealed class StubState(StubData data)
     public StubData Data { get; } = data;
     /// <summary>Session or ticket id → AFM of the signed-in taxpayer.</summary>
     public ConcurrentDictionary<string, string> Sessions { get; } = new();
+    public ConcurrentDictionary<string, EfkaSession> Efka { get; } = new();
+    public ConcurrentDictionary<string, OAuthSession> OAuth { get; } = new();
 
     public string Open(string kind, string afm)
     {

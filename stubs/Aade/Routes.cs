@@ -25,6 +25,18 @@ internal static class Routes
         foreach (var action in new[] { "getuserdata", "getEtos", "getPrintPDF" })
             app.MapPost(monthly + action, (HttpContext c, StubState s) => MonthlyApi.Call(c, s, action));
 
+        app.MapGet(KeaoPages.Home, KeaoPages.Index);
+        app.MapMethods("/ssp.commonservices.home/login/{kind}", ["GET", "POST"], KeaoPages.Enter);
+        app.MapGet("/oauth2server/oauth/authorize", KeaoPages.Authorize);
+        app.MapPost("/oauth2server/oauth/authorize", KeaoPages.Approve);
+        app.MapGet("/oauth2server/login.jsp", KeaoPages.LoginPage);
+        app.MapPost("/oauth2server/j_spring_security_check", KeaoPages.Check);
+        app.MapGet("/ssp.commonservices.home/callback", KeaoPages.Callback);
+        app.MapPost("/ssp.commonservices.home/role", KeaoPages.Role);
+        app.MapGet(KeaoPages.List, KeaoPages.ListPage);
+        foreach (var page in new[] { KeaoPages.List, "/keao/views/debtor/debtorTransactions.xhtml", "/keao/views/debtor/payments.xhtml", "/keao/views/logout.xhtml" })
+            app.MapPost(page, KeaoPages.Ajax);
+
         app.MapGet("/myDATA/RequestTransmittedDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, true));
         app.MapGet("/myDATA/RequestDocs", (HttpContext c, StubState s) => MyDataApi.Docs(c, s, false));
         app.MapGet("/provider/{uid}", (StubState s, string uid) => MyDataApi.Provider(s, uid, false));

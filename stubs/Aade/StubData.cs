@@ -46,6 +46,97 @@ public sealed class Taxpayer
     public List<AadeRequest> Requests { get; set; } = [];
     /// <summary>The months with a monthly report, as yyyy-MM.</summary>
     public List<string> MonthlyReports { get; set; } = [];
+    public string Amka { get; set; } = "";
+    /// <summary>Employer's registry number (ΑΜΕ), for the employer's sign-in to e-EFKA.</summary>
+    public string Ame { get; set; } = "";
+    public List<KeaoAgency> Keao { get; set; } = [];
+}
+
+/// <summary>One debtor at one KEAO agency, with what its pages show.</summary>
+public sealed class KeaoAgency
+{
+    public string Amo { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Am { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string DebtorId { get; set; } = "";
+    public string Office { get; set; } = "";
+    public string CovidCode { get; set; } = "";
+    public List<KeaoCharge> Charges { get; set; } = [];
+    public List<KeaoCredit> Credits { get; set; } = [];
+    public List<KeaoSettlement> Settlements { get; set; } = [];
+    public List<KeaoDue> Due { get; set; } = [];
+    public List<KeaoCurrent> Current { get; set; } = [];
+}
+
+public sealed class KeaoCharge
+{
+    public string Branch { get; set; } = "";
+    public string Date { get; set; } = "";
+    public string Document { get; set; } = "";
+    public string Certification { get; set; } = "";
+    public decimal Charge { get; set; }
+    public decimal Balance { get; set; }
+    public decimal Credit { get; set; }
+    public decimal Discount { get; set; }
+    public decimal WriteOff { get; set; }
+    public decimal Extra { get; set; }
+    public decimal ExtraDiscount { get; set; }
+}
+
+public sealed class KeaoCredit
+{
+    public string Branch { get; set; } = "";
+    public string Date { get; set; } = "";
+    public string Document { get; set; } = "";
+    public string MoveCode { get; set; } = "";
+    public decimal Total { get; set; }
+    public decimal Main { get; set; }
+    public decimal Extra { get; set; }
+    public decimal Surcharges { get; set; }
+}
+
+public sealed class KeaoSettlement
+{
+    public string Branch { get; set; } = "";
+    public string Decision { get; set; } = "";
+    public decimal Main { get; set; }
+    public decimal Extra { get; set; }
+    public decimal Interest { get; set; }
+    public decimal Total { get; set; }
+    public string Type { get; set; } = "";
+    public string PayMethod { get; set; } = "";
+    public string Status { get; set; } = "";
+    public List<KeaoInstallment> Installments { get; set; } = [];
+}
+
+public sealed class KeaoInstallment
+{
+    public string No { get; set; } = "";
+    public string Due { get; set; } = "";
+    public decimal Amount { get; set; }
+    public decimal Paid { get; set; }
+    public decimal Balance { get; set; }
+    public decimal Surcharge { get; set; }
+}
+
+/// <summary>A settlement's installments now due, with their analysis.</summary>
+public sealed class KeaoDue
+{
+    public string Branch { get; set; } = "";
+    public string Decision { get; set; } = "";
+    public string Type { get; set; } = "";
+    public decimal Amount { get; set; }
+    public List<KeaoInstallment> Details { get; set; } = [];
+}
+
+public sealed class KeaoCurrent
+{
+    public string Date { get; set; } = "";
+    public string Document { get; set; } = "";
+    public decimal Main { get; set; }
+    public decimal Extra { get; set; }
+    public decimal Total { get; set; }
 }
 
 /// <summary>A request the taxpayer sent to AADE, with AADE's answer once given.</summary>

@@ -74,7 +74,7 @@ public sealed class DebtsPdfTests : IDisposable
         {
             Amo = "0123", Description = "Ληξιπρόθεσμο - ΙΚΑ - ΙΚΑ", DebtorId = "KEAO-777", CovidCode = "CV-9",
             ChargesSummary = { ["Χρέωση:"] = 900m, ["Υπόλοιπο:"] = 450m },
-            CreditsSummary = { ["Συνολικό Ποσό"] = 50m },
+            CreditsSummary = { ["Συνολικό Ποσό:"] = 73.25m },
             Charges = { new KeaoCharge { Date = "10/01/2024", Document = "ΑΠΔ-1223", Charge = 900m, Balance = 450m } },
             Credits = { new KeaoCredit { Date = "15/02/2024", Document = "Είσπραξη", MoveCode = "K1", Total = 50m } },
             Settlements =
@@ -107,6 +107,7 @@ public sealed class DebtsPdfTests : IDisposable
         Assert.Contains("KEAO-777", text);
         Assert.Contains("ΑΠΔ-1223", text);
         Assert.Contains("Είσπραξη", text);
+        Assert.Matches(@"Συνολικό Ποσό\s+73,25", text);
         Assert.Contains("ΡΥΘ-55", text);
         Assert.Contains("Εκκρεμεί", text);
         Assert.Contains("Γενικό Σύνολο", text);

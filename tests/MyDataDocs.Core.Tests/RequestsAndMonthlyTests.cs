@@ -93,17 +93,6 @@ public sealed class RequestsAndMonthlyTests : IDisposable
         Assert.Contains("[Άλφα] Λήψη 05/2025 ✓", log.Items);
     }
 
-    /// <summary>Counts what goes out.</summary>
-    private sealed class Counter(HttpMessageHandler inner) : DelegatingHandler(inner)
-    {
-        public int Sent;
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Interlocked.Increment(ref Sent);
-            return base.SendAsync(request, ct);
-        }
-    }
-
     [Fact]
     public async Task Existing_months_need_no_request_and_a_wrong_password_stops_the_run()
     {
@@ -114,11 +103,11 @@ public sealed class RequestsAndMonthlyTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, "old");
         }
-        var counter = new Counter(new StubRedirectHandler(stub.Address, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }));
-        var api = new AadeMonthlyReportApi(new HttpClient(counter));
+        var traffic = new Traffic(new StubRedirectHandler(stub.Address, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }));
+        var api = new AadeMonthlyReportApi(new HttpClient(traffic));
 
         var skipped = await AadeApiReportRunner.RunClientAsync(api, Alfa(), new YearMonth(2025, 1), new YearMonth(2025, 2), _root, true, null, default);
-        Assert.Equal(("0 νέα · 2 υπήρχαν ήδη", 0), (skipped.Summary(), counter.Sent));
+        Assert.Equal(("0 νέα · 2 υπήρχαν ήδη", 0), (skipped.Summary(), traffic.Requests.Count));
 
         var refused = await AadeApiReportRunner.RunClientAsync(new AadeMonthlyReportApi(stub.CreateClient()), Alfa("wrong"),
             new YearMonth(2025, 1), new YearMonth(2025, 3), _root, true, null, default);
