@@ -1,8 +1,9 @@
 // Stand-in for the services MyDataDocs.Core calls, none of which can be reached from here: the
 // TAXISnet/GSIS sign-in (a plain one), the AADE debts pages, myDATA REST, the providers' PDF links,
 // the GSIS registry SOAP service, the AADE requests API, the monthly-report API, e-EFKA KEAO and an
-// SMTP server. It is written from what the library sends and reads, not from any real service, and
-// builds every answer from its JSON data file (data.json beside it, or a file given as argument).
+// SMTP server (StubSmtp). It is written from what the library sends and reads, not from any real
+// service, and builds every answer from its JSON data file (data.json beside it, or a file given as
+// argument).
 //
 //   dotnet run --project stubs/Aade -- --urls http://127.0.0.1:5080 [data.json]
 //
@@ -56,8 +57,11 @@ public sealed class StubServer : IAsyncDisposable
     {
         var file = args.FirstOrDefault(a => a.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
                    ?? Path.Combine(AppContext.BaseDirectory, "data.json");
-        await using var server = await StartAsync(StubData.Load(file), args.Where(a => a != file).ToArray());
+        var data = StubData.Load(file);
+        await using var server = await StartAsync(data, args.Where(a => a != file).ToArray());
         Console.WriteLine($"Stand-in on {server.Address} with {file}");
+        await using var smtp = StubSmtp.Start(data.Smtp, data.Smtp.SslPort, data.Smtp.StartTlsPort);
+        Console.WriteLine($"SMTP on localhost: {smtp.SslPort} (TLS), {smtp.StartTlsPort} (STARTTLS)");
         // Until Ctrl+C or SIGTERM.
         await server._app.WaitForShutdownAsync();
     }

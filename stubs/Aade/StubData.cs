@@ -12,6 +12,7 @@ public sealed class StubData
     /// <summary>myDATA documents, each seen by its issuer (transmitted) and its counterpart (received).</summary>
     public List<Document> Documents { get; set; } = [];
     public Registry Registry { get; set; } = new();
+    public SmtpAccount Smtp { get; set; } = new();
 
     public static StubData Load(string path) =>
         JsonSerializer.Deserialize<StubData>(File.ReadAllText(path), Json) ?? new();
@@ -31,6 +32,15 @@ public sealed class Registry
     public string User { get; set; } = "";
     public string Password { get; set; } = "";
     public Dictionary<string, string> Names { get; set; } = [];
+}
+
+/// <summary>The SMTP server's one login and its ports (0: any free one).</summary>
+public sealed class SmtpAccount
+{
+    public string User { get; set; } = "";
+    public string Password { get; set; } = "";
+    public int SslPort { get; set; }
+    public int StartTlsPort { get; set; }
 }
 
 public sealed class Taxpayer
