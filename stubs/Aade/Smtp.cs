@@ -26,6 +26,9 @@ public sealed class StubSmtp : IAsyncDisposable
 
     public int SslPort { get; }
     public int StartTlsPort { get; }
+    /// <summary>How many connections were opened.</summary>
+    public int Sessions => _sessions;
+    private int _sessions;
 
     public IReadOnlyList<ReceivedMail> Received { get { lock (_received) return _received.ToList(); } }
 
@@ -48,6 +51,7 @@ public sealed class StubSmtp : IAsyncDisposable
         services.Add(new Store(this));
         services.Add(new Login(account));
         _server = new SmtpServer.SmtpServer(options, services);
+        _server.SessionCreated += (_, _) => Interlocked.Increment(ref _sessions);
     }
 
     /// <summary>Starts on the given ports; 0 takes a free one.</summary>

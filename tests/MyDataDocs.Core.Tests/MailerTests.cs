@@ -68,7 +68,7 @@ public sealed class MailerTests : IAsyncLifetime
         Assert.Empty(errors);
         Assert.Equal(drafts[..2], sent);
         Assert.Equal(["Αποστολή σε Αλφα ΑΕ…", "Αποστολή σε Βήτα…"], progress.Items);
-        Assert.Equal(2, _smtp.Received.Count);
+        Assert.Equal((2, 1), (_smtp.Received.Count, _smtp.Sessions));
         Assert.Equal(["a@alfa.gr", "b@alfa.gr", "office@example.gr"], _smtp.Received[0].To);
         var debts = Received(0);
         Assert.Equal(("Νέες οφειλές στην ΑΑΔΕ — Αλφα ΑΕ", "office@example.gr"), (debts.Subject, debts.From.Mailboxes.Single().Address));
