@@ -43,13 +43,13 @@ internal static class KeaoPages
     {
         if (ctx.Request.Cookies["JSESSIONID"] is { } id && map.TryGetValue(id, out var found)) return found;
         if (!create) return null;
-        id = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        id = StubState.NewId();
         ctx.Response.Cookies.Append("JSESSIONID", id, new CookieOptions { Path = path, Secure = true, HttpOnly = true });
         return map[id] = new T();
     }
 
-    private static EfkaSession? Efka_(HttpContext ctx, StubState st, bool create = false) => Session(ctx, st.Efka, "/", create);
-    private static OAuthSession OAuth_(HttpContext ctx, StubState st) => Session(ctx, st.OAuth, "/oauth2server", true)!;
+    private static EfkaSession? EfkaSessionOf(HttpContext ctx, StubState st, bool create = false) => Session(ctx, st.Efka, "/", create);
+    private static OAuthSession OAuthSessionOf(HttpContext ctx, StubState st) => Session(ctx, st.OAuth, "/oauth2server", true)!;
 
     // ---------- sign-in ----------
 
@@ -61,14 +61,14 @@ internal static class KeaoPages
     /// <summary>Either entry opens a session and asks GSIS for an authorization.</summary>
     public static IResult Enter(HttpContext ctx, StubState st)
     {
-        Efka_(ctx, st, create: true);
+        EfkaSessionOf(ctx, st, create: true);
         return Results.Redirect(OAuth + "/oauth/authorize?client_id=efka&response_type=code&redirect_uri="
                                 + Uri.EscapeDataString(Efka + "/ssp.commonservices.home/callback"));
     }
 
     public static IResult Authorize(HttpContext ctx, StubState st)
     {
-        var session = OAuth_(ctx, st);
+        var session = OAuthSessionOf(ctx, st);
         if (ctx.Request.QueryString.HasValue) session.Pending = OAuth + "/oauth/authorize" + ctx.Request.QueryString;
         return session.User is null
             ? Results.Redirect(OAuth + "/login.jsp")
@@ -84,7 +84,7 @@ internal static class KeaoPages
     public static async Task<IResult> Check(HttpContext ctx, StubState st)
     {
         var form = await ctx.Request.ReadFormAsync();
-        var session = OAuth_(ctx, st);
+        var session = OAuthSessionOf(ctx, st);
         session.User = st.Data.ByLogin(form["j_username"], form["j_password"]);
         return Results.Redirect(session.User is null ? OAuth + "/login.jsp?error=1"
             : session.Pending.Length > 0 ? session.Pending : OAuth + "/");
@@ -93,7 +93,7 @@ internal static class KeaoPages
     public static async Task<IResult> Approve(HttpContext ctx, StubState st)
     {
         var form = await ctx.Request.ReadFormAsync();
-        var session = OAuth_(ctx, st);
+        var session = OAuthSessionOf(ctx, st);
         if (session.User is null || session.Pending.Length == 0 || form["user_oauth_approval"] != "true")
             return Results.Content("Δεν υπάρχει αίτημα έγκρισης.", statusCode: 400);
         var back = QueryHelpers.ParseQuery(new Uri(session.Pending).Query)["redirect_uri"].ToString();
@@ -108,7 +108,7 @@ internal static class KeaoPages
 
     public static IResult Callback(HttpContext ctx, StubState st)
     {
-        var session = Efka_(ctx, st);
+        var session = EfkaSessionOf(ctx, st);
         if (session is null || st.Take("code", ctx.Request.Query["code"]) is not { } tp)
             return Results.Content("Μη έγκυρος κωδικός έγκρισης.", statusCode: 400);
         session.User = tp;
@@ -119,7 +119,7 @@ internal static class KeaoPages
     public static async Task<IResult> Role(HttpContext ctx, StubState st)
     {
         var form = await ctx.Request.ReadFormAsync();
-        var session = Efka_(ctx, st);
+        var session = EfkaSessionOf(ctx, st);
         var tp = session?.User;
         bool ok = tp is not null && form["afm"] == tp.Afm && (form["role"].ToString() switch
         {
@@ -196,8 +196,8 @@ internal static class KeaoPages
 
     public static IResult ListPage(HttpContext ctx, StubState st)
     {
-        if (Efka_(ctx, st) is not { Role: true } s) return Results.Redirect(Efka + Home);
-        var view = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8));
+        if (EfkaSessionOf(ctx, st) is not { Role: true } s) return Results.Redirect(Efka + Home);
+        var view = StubState.NewId();
         s.Views[view] = true;
         return SignIn.Html($"<div id=\"sidebarUserInfo\">{E(s.User!.Name)}</div>" +
             "<form id=\"logoutForm\" action=\"/keao/views/logout.xhtml\" method=\"post\"><a id=\"logoutForm:logoutLink\" href=\"#\"><i></i> Αποσύνδεση</a></form>" +
@@ -209,7 +209,7 @@ internal static class KeaoPages
     public static async Task<IResult> Ajax(HttpContext ctx, StubState st)
     {
         var form = await ctx.Request.ReadFormAsync();
-        var s = Efka_(ctx, st);
+        var s = EfkaSessionOf(ctx, st);
         if (s is not { Role: true } || !s.Views.ContainsKey(form["jakarta.faces.ViewState"].ToString()))
             return Results.Content("ViewExpiredException", statusCode: 500);
         var source = form["jakarta.faces.source"].ToString();

@@ -43,9 +43,12 @@ public sealed class StubServer : IAsyncDisposable
         return new StubServer(app, data);
     }
 
-    /// <summary>An HttpClient as the library wants it (no redirects, no cookies) over the redirect handler.</summary>
-    public HttpClient CreateClient() => new(new StubRedirectHandler(Address,
-        new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }));
+    /// <summary>The redirect handler over a handler as the library wants it: no redirects, no cookies.</summary>
+    public StubRedirectHandler CreateHandler() =>
+        new(Address, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false });
+
+    /// <summary>An HttpClient as the library wants it, over the redirect handler.</summary>
+    public HttpClient CreateClient() => new(CreateHandler());
 
     public async ValueTask DisposeAsync()
     {
@@ -78,10 +81,13 @@ public sealed class StubState(StubData data)
 
     public string Open(string kind, string afm)
     {
-        var id = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        var id = NewId();
         Sessions[kind + ":" + id] = afm;
         return id;
     }
+
+    /// <summary>A fresh random id for a session, ticket, token or view.</summary>
+    public static string NewId() => Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
 
     public Taxpayer? Find(string kind, string? id) =>
         id is not null && Sessions.TryGetValue(kind + ":" + id, out var afm) ? Data.ByAfm(afm) : null;

@@ -75,7 +75,7 @@ public sealed class KeaoTests
     public async Task A_taxpayer_without_agencies_gets_an_empty_result_and_is_logged_out()
     {
         await using var stub = await AadeDebtsTests.Stub();
-        var traffic = new Traffic(new StubRedirectHandler(stub.Address, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }));
+        var traffic = new Traffic(stub.CreateHandler());
 
         var r = await new KeaoClient(new HttpClient(traffic)).FetchAsync(Client("gamma03", "Gamma#2025", "044321099", amka: "02029012345"), null, default);
 

@@ -101,8 +101,7 @@ public sealed class MyDataTests : IDisposable
     public async Task Server_errors_are_retried_and_lasting_throttling_is_reported()
     {
         await using var stub = await AadeDebtsTests.Stub();
-        HttpClient Through(int times, HttpStatusCode status) => new(new Flaky(times, status,
-            new StubRedirectHandler(stub.Address, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })));
+        HttpClient Through(int times, HttpStatusCode status) => new(new Flaky(times, status, stub.CreateHandler()));
 
         await Api(stub, Through(2, HttpStatusCode.ServiceUnavailable)).TestConnectionAsync();
         Assert.Equal([TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5)], _waits);

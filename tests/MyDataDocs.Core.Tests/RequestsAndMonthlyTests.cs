@@ -103,7 +103,7 @@ public sealed class RequestsAndMonthlyTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, "old");
         }
-        var traffic = new Traffic(new StubRedirectHandler(stub.Address, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }));
+        var traffic = new Traffic(stub.CreateHandler());
         var api = new AadeMonthlyReportApi(new HttpClient(traffic));
 
         var skipped = await AadeApiReportRunner.RunClientAsync(api, Alfa(), new YearMonth(2025, 1), new YearMonth(2025, 2), _root, true, null, default);
