@@ -94,7 +94,7 @@ internal static class DebtsPages
         {
             html.Append($"<table id=\"installmentInfo_{r}\"><tr class=\"tblHeader\"><td>Α/Α</td><td>Ημ/νία λήξης</td><td>Ποσό Δόσης</td><td>Καταβληθέν</td><td>Υπόλοιπο</td></tr>");
             foreach (var (i, k) in debts[r].Installments.Select((i, k) => (i, k)))
-                html.Append($"<tr class=\"tblRow{k % 2 + 1}\"><td>{i.No}</td><td>{i.Due}</td><td>{Eur(i.Amount)}</td><td>{Eur(i.Paid)}</td><td>{Eur(i.Amount - i.Paid)}</td></tr>");
+                html.Append($"<tr class=\"tblRow{k % 2 + 1}\"><td>{i.No}</td><td>{i.Due}</td><td>{StubData.Amount(i.Amount)}</td><td>{StubData.Amount(i.Paid)}</td><td>{StubData.Amount(i.Amount - i.Paid)}</td></tr>");
             html.Append("</table>");
         }
         foreach (var (d, k) in debts.Where(d => d.Discount is not null).Select((d, k) => (d, k)))

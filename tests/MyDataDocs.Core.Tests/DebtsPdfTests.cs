@@ -57,6 +57,7 @@ public sealed class DebtsPdfTests : IDisposable
         Assert.Contains("Τ.Ο.: RF1111", text);
         Assert.Contains("Τ.Ο.: RF2222", text);
         Assert.Contains("28/02/2025", text);
+        Assert.Matches(@"ΣΥΝΟΛΑ\s+600,00\s+300,00", text);
         Assert.Contains("Σελ. 1", text);
     }
 
