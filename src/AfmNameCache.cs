@@ -47,7 +47,7 @@ public sealed class AfmNameCache
         // Saves cannot race on the same .tmp file.
         lock (_gate)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             // The temp file sits beside the target, so the move replaces it in one step. If
             // writing fails, the previous cache file stays intact.
             var tmp = _path + ".tmp";

@@ -36,7 +36,7 @@ public sealed class AppPaths
     /// <summary>The WebView2 user-data folder.</summary>
     public string WebViewDataFolder => System.IO.Path.Combine(
         System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
-        System.IO.Path.GetFileName(Root),
+        System.IO.Path.GetFileName(System.IO.Path.TrimEndingDirectorySeparator(Root)),
         "WebView2");
 
     /// <summary>Default place exports are written when the user has not chosen a folder.</summary>

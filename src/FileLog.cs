@@ -23,7 +23,7 @@ public sealed class FileLog : ILog
         _path = path;
         _redactor = redactor;
         // The folder is created once here so later appends do not fail on a missing directory.
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
     }
 
     public void Info(string message) => Write("INFO", message);

@@ -73,7 +73,7 @@ internal static class JsonFile
 
     public static void Write<T>(string path, T value)
     {
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
         // A crash mid-write leaves only the .tmp file. The target is replaced only by the final
         // Move.
         string tmp = path + ".tmp";

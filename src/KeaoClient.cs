@@ -279,7 +279,7 @@ public sealed class KeaoClient : TaxisnetSession
             // Logout runs whether reading succeeds, fails or is cancelled. Its own errors are
             // swallowed so they never replace the exception from the reading or the returned
             // result.
-            try { await LogoutAsync(ct); } catch { }
+            try { await LogoutAsync(CancellationToken.None); } catch { }
         }
 
         result.BuildItems();

@@ -154,12 +154,12 @@ public static class MyDataXml
             return null;
         string v = s.Trim();
         string[] formats = { "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ssK", "dd/MM/yyyy" };
-        // Only the date part is returned.
-        if (DateTime.TryParseExact(v, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d))
-            return d.Date;
+        // Only the date part is returned, as written: an offset is not converted to local time.
+        if (DateTimeOffset.TryParseExact(v, formats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset o))
+            return o.Date;
         // Fall back to the first 10 chars.
         if (v.Length >= 10 && DateTime.TryParseExact(v[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture,
-                DateTimeStyles.None, out d))
+                DateTimeStyles.None, out DateTime d))
             return d.Date;
         // Fractional seconds or other trailing text still yield a date through the 10-character
         // fallback above.
