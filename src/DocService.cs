@@ -20,14 +20,13 @@ public static class DocService
         DateTime from, DateTime to, CancellationToken ct = default, IProgress<string>? progress = null,
         FetchSides sides = FetchSides.Both)
     {
-        IReadOnlyList<MyDataPage> transmitted = Array.Empty<MyDataPage>();
         IReadOnlyList<MyDataPage> received = Array.Empty<MyDataPage>();
 
         // Transmitted documents are fetched for every side, as those of an expense type are the
         // client's own expenses; received ones for Both and ExpensesOnly. A side that is not
         // fetched stays an empty page list.
         progress?.Report($"{client.Name}: έσοδα…");
-        transmitted = await api.RequestAllAsync("RequestTransmittedDocs", from, to, ct, progress);
+        var transmitted = await api.RequestAllAsync("RequestTransmittedDocs", from, to, ct, progress);
         if (sides != FetchSides.IncomeOnly)
         {
             progress?.Report($"{client.Name}: έξοδα…");
