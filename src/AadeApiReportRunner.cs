@@ -14,7 +14,7 @@ public static class AadeApiReportRunner
         AadeMonthlyReportApi api, ClientInfo client, YearMonth from, YearMonth to,
         string root, bool skipExisting, IProgress<string>? log, CancellationToken ct)
     {
-        void l(string m) => log?.Report($"[{client.Name}] {m}");
+        void Log(string m) => log?.Report($"[{client.Name}] {m}");
         var res = new ClientReportResult { ClientName = client.Name };
         try
         {
@@ -25,23 +25,23 @@ public static class AadeApiReportRunner
                 ? requested.Where(m => !File.Exists(ReportPaths.PdfPath(root, client.Name, m))).ToList()
                 : requested.ToList();
             res.Skipped.AddRange(requested.Except(pending));
-            if (pending.Count == 0) { l("Όλοι οι μήνες υπάρχουν ήδη στον φάκελο"); return res; }
+            if (pending.Count == 0) { Log("Όλοι οι μήνες υπάρχουν ήδη στον φάκελο"); return res; }
 
-            l("1/4 Σύνδεση στο TAXISnet…");
+            Log("1/4 Σύνδεση στο TAXISnet…");
             if (!await api.LoginAsync(client.TaxisUsername, client.TaxisPassword, ct))
             {
                 res.Status = ReportClientStatus.LoginFailed;
-                l("Λάθος κωδικοί TAXISnet ή κλειδωμένος λογαριασμός");
+                Log("Λάθος κωδικοί TAXISnet ή κλειδωμένος λογαριασμός");
                 return res;
             }
-            l("2/4 Μηνιαία Ενημέρωση…");
+            Log("2/4 Μηνιαία Ενημέρωση…");
             string afm = await api.OpenReportsAsync(ct);
             // A mismatch is only logged. The PDFs are still saved under this client's folder.
             if (!string.IsNullOrWhiteSpace(client.Afm) && client.Afm.Trim() != afm)
-                l($"Προσοχή: ο ΑΦΜ του λογαριασμού TAXISnet ({afm}) διαφέρει από τον ΑΦΜ του πελάτη ({client.Afm})");
-            l("3/4 Διαθέσιμοι μήνες…");
+                Log($"Προσοχή: ο ΑΦΜ του λογαριασμού TAXISnet ({afm}) διαφέρει από τον ΑΦΜ του πελάτη ({client.Afm})");
+            Log("3/4 Διαθέσιμοι μήνες…");
             var avail = await api.GetAvailabilityAsync(ct);
-            l("4/4 PDF…");
+            Log("4/4 PDF…");
 
             foreach (var ym in pending)
             {
@@ -63,23 +63,23 @@ public static class AadeApiReportRunner
                     // have a file.
                     File.Move(tmp, path, true);
                     res.Downloaded.Add(ym);
-                    l($"Λήψη {ym} ✓");
+                    Log($"Λήψη {ym} ✓");
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
                     res.Errors.Add($"{ym}: {ex.Message}");
-                    l($"Σφάλμα στη λήψη {ym}: {ex.Message}");
+                    Log($"Σφάλμα στη λήψη {ym}: {ex.Message}");
                 }
             }
             string end = $"Τέλος: {res.Downloaded.Count} νέα αρχεία";
             if (res.NotAvailable.Count > 0) end += ", χωρίς αναφορά στην ΑΑΔΕ: " + string.Join(", ", res.NotAvailable);
-            l(end);
+            Log(end);
         }
         catch (OperationCanceledException)
         {
             res.Status = ReportClientStatus.Cancelled;
-            l("Ακυρώθηκε");
+            Log("Ακυρώθηκε");
         }
         catch (Exception ex)
         {
@@ -87,7 +87,7 @@ public static class AadeApiReportRunner
             // Only AadeApiException messages reach the result. Other messages appear only in the
             // log.
             res.Message = ex is AadeApiException ? ex.Message : "Γενικό σφάλμα";
-            l("Σφάλμα: " + ex.Message);
+            Log("Σφάλμα: " + ex.Message);
         }
         return res;
     }

@@ -49,9 +49,9 @@ public static class AadeDebts
 
     /// <summary>
     /// Strips double quotes, optionally right-pads to pad characters, then turns every space into
-    /// '+'. Padding therefore comes out as '+' too: fx("AB", 5) gives "AB+++".
+    /// '+'. Padding therefore comes out as '+' too: QueryValue("AB", 5) gives "AB+++".
     /// </summary>
-    internal static string fx(string v, int pad = 0) =>
+    internal static string QueryValue(string v, int pad = 0) =>
         (pad > 0 ? v.Replace("\"", "").PadRight(pad) : v.Replace("\"", "")).Replace(" ", "+");
 
     internal sealed class Page
@@ -246,16 +246,16 @@ public static class AadeDebts
             // fields[0..8] in order. There must be exactly two more args than fields, and at least
             // nine fields. Field 6 is padded to five characters.
             if (args.Count != fields.Count + 2 || fields.Count < 9) return null;
-            parts = new List<string> { fields[0] + "=" + fx(args[2]) };
+            parts = new List<string> { fields[0] + "=" + QueryValue(args[2]) };
             for (int i = 1; i <= 8; i++)
-                parts.Add(fields[i] + "=" + fx(args[i + 2], i == 6 ? 5 : 0));
+                parts.Add(fields[i] + "=" + QueryValue(args[i + 2], i == 6 ? 5 : 0));
             return Base + args[1] + "?" + string.Join("&", parts);
         }
         // Regulated layout: args[1..5] fill fields[0..4], with one more arg than fields. The
         // target page is always displayArrangementCode.htm, so args[0] is never read here.
         if (args.Count != fields.Count + 1 || fields.Count < 5) return null;
-        parts = new List<string> { fields[0] + "=" + fx(args[1]) };
-        for (int i = 1; i <= 4; i++) parts.Add(fields[i] + "=" + fx(args[i + 1]));
+        parts = new List<string> { fields[0] + "=" + QueryValue(args[1]) };
+        for (int i = 1; i <= 4; i++) parts.Add(fields[i] + "=" + QueryValue(args[i + 1]));
         return Base + "displayArrangementCode.htm?" + string.Join("&", parts);
     }
 

@@ -36,8 +36,8 @@ public sealed class AadeDebtsClient : TaxisnetSession
         {
             // This is the last path segment, used only in the message. For example,
             // ".../protected/displayDebtInfoAndPay.htm" gives "displayDebtInfoAndPay.htm".
-            var page_name = url[(url.LastIndexOf('/') + 1)..];
-            throw new DebtsException($"Η σελίδα οφειλών απάντησε HTTP {(int)page.StatusCode} ({page_name})");
+            var pageName = url[(url.LastIndexOf('/') + 1)..];
+            throw new DebtsException($"Η σελίδα οφειλών απάντησε HTTP {(int)page.StatusCode} ({pageName})");
         }
         return html;
     }
@@ -80,14 +80,14 @@ public sealed class AadeDebtsClient : TaxisnetSession
                 ct.ThrowIfCancellationRequested();
                 // A null URL means the debt has no payment code page, and its PaymentCode is not
                 // set here.
-                string? code_url = AadeDebts.PaymentCodeUrl(cells, page.Fields, regulated);
-                if (code_url != null)
+                string? codeUrl = AadeDebts.PaymentCodeUrl(cells, page.Fields, regulated);
+                if (codeUrl != null)
                 {
                     try
                     {
                         // Reusing html is fine because the debts page was already parsed into
                         // page.
-                        html = await PageAsync(code_url, ct);
+                        html = await PageAsync(codeUrl, ct);
                         debt.PaymentCode = AadeDebts.ReadPaymentCode(html, labels);
                     }
                     catch (AadeApiException)

@@ -179,24 +179,24 @@ public sealed class AadeRequestsClient : TaxisnetSession
 
     internal static AadeRequest ToRequest(JsonObject m)
     {
-        string os(string k) => Str(m, k).Trim();
+        string Field(string k) => Str(m, k).Trim();
         // The first non-empty field of the three, in this order, becomes the subject.
         var topic = new[] { "diadikasiaText", "thematicalGroupText", "processGroupText" }
-            .Select(os).FirstOrDefault(x => x.Length > 0) ?? "";
+            .Select(Field).FirstOrDefault(x => x.Length > 0) ?? "";
         return new AadeRequest
         {
-            CaseNumber = os("caseNumber").Length > 0 ? os("caseNumber") : os("messageId"),
-            MessageId = os("messageId"),
+            CaseNumber = Field("caseNumber").Length > 0 ? Field("caseNumber") : Field("messageId"),
+            MessageId = Field("messageId"),
             Subject = topic,
             Category = string.Join(" / ",
-                new[] { os("orgGroupText"), os("idSubDepartmentAitimatosText") }
+                new[] { Field("orgGroupText"), Field("idSubDepartmentAitimatosText") }
                     .Where(x => x.Length > 0)),
-            Submitted = os("submittedDate"),
-            Updated = os("updatedDate"),
-            Status = os("messageStatusText"),
-            MessageText = os("messageText"),
-            AnswerText = os("answerText"),
-            Taxee = string.Join(" ", new[] { os("taxeeVat"), os("taxeeName") }.Where(x => x.Length > 0)),
+            Submitted = Field("submittedDate"),
+            Updated = Field("updatedDate"),
+            Status = Field("messageStatusText"),
+            MessageText = Field("messageText"),
+            AnswerText = Field("answerText"),
+            Taxee = string.Join(" ", new[] { Field("taxeeVat"), Field("taxeeName") }.Where(x => x.Length > 0)),
         };
     }
 

@@ -140,7 +140,7 @@ public static class ClientImport
                 // If several headers map to the same field, the leftmost one is used.
                 if (Aliases.TryGetValue(Norm(h), out var col) && !map.ContainsKey(col)) map[col] = c;
             }
-            // Without a mapping, s() returns "" for this field, so the ΑΜΕ/ΑΜΚΑ column is ignored.
+            // Without a mapping, Value() returns "" for this field, so the ΑΜΕ/ΑΜΚΑ column is ignored.
             if (!readKeao) map.Remove(Col.AmeAmka);
             var missing = new[] { Col.Afm, Col.Name }.Where(c => !map.ContainsKey(c)).ToList();
             if (missing.Count > 0)
@@ -158,7 +158,7 @@ public static class ClientImport
                 // Αριθμητικά κελιά (π.χ. ΑΜΚΑ ως 1,2345E+10, user_id σκέτος αριθμός)
                 // διαβάζονται σωστά και με ένδειξη προτροπής προς τον χρήστη.
                 var numeric = new HashSet<Col>();
-                string s(Col c, bool trim = true)
+                string Value(Col c, bool trim = true)
                 {
                     // Optional columns missing from the header read as empty strings.
                     if (!map.TryGetValue(c, out var col)) return "";
@@ -182,14 +182,14 @@ public static class ClientImport
                 var row = new ImportRow
                 {
                     RowNumber = r,
-                    Afm = s(Col.Afm).Replace(" ", ""),
-                    Name = s(Col.Name),
-                    UserId = s(Col.UserId),
-                    SubscriptionKey = s(Col.Key),
-                    TaxisUsername = s(Col.TaxisUser),
-                    TaxisPassword = s(Col.TaxisPass, trim: false),
-                    AmeAmka = CleanAmeAmka(s(Col.AmeAmka)),
-                    Email = s(Col.Email),
+                    Afm = Value(Col.Afm).Replace(" ", ""),
+                    Name = Value(Col.Name),
+                    UserId = Value(Col.UserId),
+                    SubscriptionKey = Value(Col.Key),
+                    TaxisUsername = Value(Col.TaxisUser),
+                    TaxisPassword = Value(Col.TaxisPass, trim: false),
+                    AmeAmka = CleanAmeAmka(Value(Col.AmeAmka)),
+                    Email = Value(Col.Email),
                 };
                 // The password is trimmed only for this emptiness test, so a row whose only
                 // content is spaces in the password counts as blank and is skipped.

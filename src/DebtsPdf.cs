@@ -285,13 +285,13 @@ public static class DebtsPdf
     {
         return new()
         {
-            ("Κύρια Εισφορά", Cs(a, "Κύρια Εισφορά")), ("Πρόσθετα Τέλη", Cs(a, "Πρόσθετα Τέλη")),
-            ("Προσαυξήσεις", Cs(a, "Προσαυξήσεις")), ("Συνολικό Ποσό", Cs(a, "Συνολικό Ποσό")),
+            ("Κύρια Εισφορά", CreditSummary(a, "Κύρια Εισφορά")), ("Πρόσθετα Τέλη", CreditSummary(a, "Πρόσθετα Τέλη")),
+            ("Προσαυξήσεις", CreditSummary(a, "Προσαυξήσεις")), ("Συνολικό Ποσό", CreditSummary(a, "Συνολικό Ποσό")),
         };
     }
 
     // The credits summary is keyed by the page's labels, which end in ':'.
-    private static decimal Cs(KeaoAgency a, string k) => a.CreditsSummary.TryGetValue(k + ":", out decimal v) ? v : 0;
+    private static decimal CreditSummary(KeaoAgency a, string k) => a.CreditsSummary.TryGetValue(k + ":", out decimal v) ? v : 0;
 
     private static List<(string, decimal)> SettlementsBox(KeaoAgency a)
     {
@@ -324,7 +324,7 @@ public static class DebtsPdf
                    .PaddingHorizontal(3).Row(r =>
                    {
                        r.RelativeItem().Text(l);
-                       r.ConstantItem(60).AlignRight().Text(Keao.N(v));
+                       r.ConstantItem(60).AlignRight().Text(Keao.Format(v));
                    });
             }
         });
@@ -385,14 +385,14 @@ public static class DebtsPdf
         Grid(col, "Χρεώσεις Οφειλών", new[] { "Ημ/νία Έκδοσης", "Παραστατικό", "Αρ. & Ημ/νία Βεβαίωσης",
             "Χρέωση", "Πίστωση", "Έκπτωση", "Διαγραφή", "Πρόσθετα Τέλη", "Υπόλοιπο", "Καταβληθέντα Τέλη",
             "Έκπτωση Τελών" },
-            a.Charges.Select(c => new[] { c.Date, c.Document, c.Certification, Keao.N(c.Charge), Keao.N(c.Credit),
-                Keao.N(c.Discount), Keao.N(c.WriteOff), Keao.N(c.Extra), Keao.N(c.PdfBalance), "",
-                Keao.N(c.ExtraDiscount) }));
+            a.Charges.Select(c => new[] { c.Date, c.Document, c.Certification, Keao.Format(c.Charge), Keao.Format(c.Credit),
+                Keao.Format(c.Discount), Keao.Format(c.WriteOff), Keao.Format(c.Extra), Keao.Format(c.PdfBalance), "",
+                Keao.Format(c.ExtraDiscount) }));
 
         Grid(col, "Πιστώσεις Οφειλών", new[] { "Ημ/νία Έκδοσης", "Παραστατικό", "Κωδικός Κίνησης",
             "Κύρια Εισφορά", "Πρόσθετα Τέλη", "Προσαυξήσεις", "Συνολικό Ποσό" },
-            a.Credits.Select(c => new[] { c.Date, c.Document, c.MoveCode, Keao.N(c.Main), Keao.N(c.Extra),
-                Keao.N(c.Surcharges), Keao.N(c.Total) }));
+            a.Credits.Select(c => new[] { c.Date, c.Document, c.MoveCode, Keao.Format(c.Main), Keao.Format(c.Extra),
+                Keao.Format(c.Surcharges), Keao.Format(c.Total) }));
 
         foreach (var s in a.Settlements)
         {
@@ -401,8 +401,8 @@ public static class DebtsPdf
                 row.ConstantItem(62, Unit.Millimetre).Column(left =>
                 {
                     left.Item().Background(Smoke).Padding(2).Text($"{(s.Type.Length > 0 ? s.Type : "Ρύθμιση")}").Bold();
-                    foreach (var (k, v) in new[] { ("Αρ - Ημ/νία Απόφασης", s.Decision), ("Κύρια Εισφορά", Keao.N(s.Main)),
-                        ("Πρόσθετα Τέλη", Keao.N(s.Extra)), ("Τόκος", Keao.N(s.Interest)), ("Κατάσταση", s.Status),
+                    foreach (var (k, v) in new[] { ("Αρ - Ημ/νία Απόφασης", s.Decision), ("Κύρια Εισφορά", Keao.Format(s.Main)),
+                        ("Πρόσθετα Τέλη", Keao.Format(s.Extra)), ("Τόκος", Keao.Format(s.Interest)), ("Κατάσταση", s.Status),
                         ("Τελευταία Δόση", s.LastDue) })
                     {
                         left.Item().Text($"{k}: {v}");
@@ -422,9 +422,9 @@ public static class DebtsPdf
                         foreach (var h in new[] { "Α/Α", "Ημ/νία Λήξης", "Ποσό Δόσης", "Προσαύξηση", "Υπόλοιπο", "Κατάσταση" })
                             t.Cell().Background(Smoke).Border(0.5f).Padding(2).Text(h).FontSize(7).Bold();
                         foreach (var i in s.Installments)
-                            foreach (var v in new[] { i.No, i.Due, Keao.N(i.Amount), Keao.N(i.Surcharge), Keao.N(i.Balance), Keao.InstallmentStatus(s, i, fetched) })
+                            foreach (var v in new[] { i.No, i.Due, Keao.Format(i.Amount), Keao.Format(i.Surcharge), Keao.Format(i.Balance), Keao.InstallmentStatus(s, i, fetched) })
                                 t.Cell().Border(0.5f).Padding(2).Text(v).FontSize(7);
-                        foreach (var v in new[] { "ΣΥΝΟΛΑ", "", Keao.N(s.Installments.Sum(i => i.Amount)), Keao.N(s.Installments.Sum(i => i.Surcharge)), Keao.N(s.Installments.Sum(i => i.Balance)), "" })
+                        foreach (var v in new[] { "ΣΥΝΟΛΑ", "", Keao.Format(s.Installments.Sum(i => i.Amount)), Keao.Format(s.Installments.Sum(i => i.Surcharge)), Keao.Format(s.Installments.Sum(i => i.Balance)), "" })
                             t.Cell().Background(Smoke).Border(0.5f).Padding(2).Text(v).FontSize(7).Bold();
                     });
                 });

@@ -42,7 +42,7 @@ public static class Keao
     public static decimal Num(string s) => Math.Round(AadeDebts.ParseNumber(s), 2, MidpointRounding.AwayFromZero);
 
     /// <summary>Μορφή εμφάνισης ("4.105,73").</summary>
-    public static string N(decimal d) => d.ToString("#,##0.00", El);
+    public static string Format(decimal d) => d.ToString("#,##0.00", El);
 
     public static DateTime? ParseDate(string? s)
     {

@@ -305,10 +305,10 @@ public sealed class KeaoClient : TaxisnetSession
         string mainPage = amoMap.TryGetValue("MenuForm", out var mh) ? mh : amoMap.GetValueOrDefault("@page", "");
         var menu = Keao.Menu(mainPage);
 
-        var deb = Keao.FindMenu(menu, "Κινήσεις Οφειλέτη");
+        var debtorMenu = Keao.FindMenu(menu, "Κινήσεις Οφειλέτη");
         // An agency without this menu entry is skipped and not added to the result.
-        if (deb == null) return false;
-        var debtorPage = await MenuAsync(postUrl, deb.Source, viewState, "Κινήσεις Οφειλέτη " + a.Amo, ct);
+        if (debtorMenu == null) return false;
+        var debtorPage = await MenuAsync(postUrl, debtorMenu.Source, viewState, "Κινήσεις Οφειλέτη " + a.Amo, ct);
         a.DebtorId = Keao.HeaderValue(debtorPage, "Ταυτότητα Οφειλέτη:");
         a.Office = Keao.HeaderValue(debtorPage, "Αρμόδιο Υποκ/μα:");
         string txUrl = Keao.FormAction(debtorPage, "debtorTransForm");
@@ -348,8 +348,8 @@ public sealed class KeaoClient : TaxisnetSession
             // data-ri is the PrimeFaces row index. It forms the id of that row's action menu and
             // defaults to "0" when missing.
             string ri = tr.GetAttributeValue("data-ri", "0");
-            string base2 = "debtorTransForm:mainTabView:dt-table-3:" + ri + ":actionSelect3_menu";
-            string link = Keao.ById(Keao.Doc(settlementsPage), base2)?
+            string menuId = "debtorTransForm:mainTabView:dt-table-3:" + ri + ":actionSelect3_menu";
+            string link = Keao.ById(Keao.Doc(settlementsPage), menuId)?
                 .Descendants("a").FirstOrDefault(x => AadeDebts.Clean(x.InnerText).Contains("Δόσεων"))
                 ?.GetAttributeValue("id", "") ?? "";
             if (link.Length > 0)
@@ -382,8 +382,8 @@ public sealed class KeaoClient : TaxisnetSession
         {
             string paymentsPage = await MenuAsync(postUrl, pay.Source, viewState, "Πληρωμή/IRIS " + a.Amo, ct);
             a.CovidCode = Keao.CovidCode(paymentsPage);
-            string payScriptUrl = Keao.FormAction(paymentsPage, "paymentsForm");
-            string payUrl = payScriptUrl is { Length: > 0 } ? payScriptUrl : postUrl;
+            string payFormUrl = Keao.FormAction(paymentsPage, "paymentsForm");
+            string payUrl = payFormUrl is { Length: > 0 } ? payFormUrl : postUrl;
             var dueRows = Keao.DataRows(paymentsPage, "paymentsForm:installmentsTable_data");
             // Due instalments are read from the first page only. A warning is added when the
             // reported total exceeds the rows shown.
@@ -391,7 +391,7 @@ public sealed class KeaoClient : TaxisnetSession
                 a.Warnings.Add("Οι Απαιτητές Δόσεις Ρύθμισης έχουν περισσότερες από μία σελίδες. Η περίπτωση δεν υποστηρίζεται ακόμα, οπότε φαίνονται μόνο οι πρώτες.");
             foreach (var tr in dueRows)
             {
-                var due2 = Keao.DueRow(tr);
+                var dueInstallment = Keao.DueRow(tr);
                 string detailsBtn = tr.Descendants()
                     .FirstOrDefault(n => (n.Name == "a" || n.Name == "button")
                                          && AadeDebts.Clean(n.InnerText).Contains("Ανάλυση Δόσεων"))
@@ -406,10 +406,10 @@ public sealed class KeaoClient : TaxisnetSession
                     // All returned fragments are joined before the detail table is searched for by
                     // id.
                     string fields = string.Concat(dueMap.Values);
-                    due2.Details = Keao.DataRows(fields, "paymentsForm:dt-latest-unpaid-installment_data")
+                    dueInstallment.Details = Keao.DataRows(fields, "paymentsForm:dt-latest-unpaid-installment_data")
                         .Select(Keao.InstallmentRow).ToList();
                 }
-                a.DueInstallments.Add(due2);
+                a.DueInstallments.Add(dueInstallment);
             }
             // Debts outside arrangements page by 10 rows and take no extra fields.
             a.Current = (await TableAsync(payUrl, paymentsPage, "paymentsForm:currentDebtsTable",

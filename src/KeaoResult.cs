@@ -55,9 +55,9 @@ public sealed class KeaoResult
                     },
                     Installments = p.Installments.Select(i => new Dictionary<string, string>
                     {
-                        ["Α/Α"] = i.No, ["Ημ/νία λήξης"] = i.Due, ["Ποσό Δόσης"] = Keao.N(i.Amount),
-                        ["Καταβληθέν"] = Keao.N(i.Paid), ["Υπόλοιπο"] = Keao.N(i.Balance),
-                        ["Προσαύξηση"] = Keao.N(i.Surcharge),
+                        ["Α/Α"] = i.No, ["Ημ/νία λήξης"] = i.Due, ["Ποσό Δόσης"] = Keao.Format(i.Amount),
+                        ["Καταβληθέν"] = Keao.Format(i.Paid), ["Υπόλοιπο"] = Keao.Format(i.Balance),
+                        ["Προσαύξηση"] = Keao.Format(i.Surcharge),
                     }).ToList(),
                 });
             }

@@ -35,20 +35,20 @@ public static class MonthlyReportRunner
         IProgress<string>? log, CancellationToken ct)
     {
         var res = new ClientReportResult { ClientName = client.Name };
-        void L(string m) => log?.Report($"[{client.Name}] {m}");
+        void Log(string m) => log?.Report($"[{client.Name}] {m}");
         try
         {
             // Each client starts from a fresh session, so the previous client's login does not
             // carry into this one.
             await browser.ResetSessionAsync(ct);
-            L("Σύνδεση στο TAXISnet…");
+            Log("Σύνδεση στο TAXISnet…");
             if (!await browser.LoginAsync(client.TaxisUsername, client.TaxisPassword, ct))
             {
                 res.Status = ReportClientStatus.LoginFailed;
-                L("Αποτυχία σύνδεσης (λάθος κωδικοί TAXISnet;)");
+                Log("Αποτυχία σύνδεσης (λάθος κωδικοί TAXISnet;)");
                 return res;
             }
-            L("Άνοιγμα Μηνιαίων Αναφορών…");
+            Log("Άνοιγμα Μηνιαίων Αναφορών…");
             await browser.OpenReportsAsync(ct);
 
             // Years are handled one at a time because the page needs a year selected before it
@@ -61,16 +61,16 @@ public static class MonthlyReportRunner
                 var todo = skipExisting ? months.Where(m => !File.Exists(ReportPaths.PdfPath(root, client.Name, m))).ToList() : months;
                 res.Skipped.AddRange(months.Except(todo));
                 if (todo.Count == 0) continue;
-                await DoYearAsync(browser, client, g.Key, todo, root, res, L, ct);
+                await DoYearAsync(browser, client, g.Key, todo, root, res, Log, ct);
             }
             var tail = $"Τέλος: {res.Downloaded.Count} νέα αρχεία";
             if (res.NotAvailable.Count > 0) tail += ", όχι ακόμη στην ΑΑΔΕ: " + string.Join(", ", res.NotAvailable);
-            L(tail);
+            Log(tail);
         }
         catch (OperationCanceledException)
         {
             res.Status = ReportClientStatus.Cancelled;
-            L("Ακυρώθηκε");
+            Log("Ακυρώθηκε");
         }
         catch (Exception ex)
         {
@@ -78,14 +78,14 @@ public static class MonthlyReportRunner
             // Only ReportBrowserException text reaches the summary. Other exceptions show generic
             // text, and their full message goes to the log only.
             res.Message = ex is ReportBrowserException ? ex.Message : "Γενικό σφάλμα";
-            L("Σφάλμα: " + ex.Message);
+            Log("Σφάλμα: " + ex.Message);
         }
         return res;
     }
 
     private static async Task DoYearAsync(
         IReportBrowser browser, ClientInfo client, int year, List<YearMonth> months, string root,
-        ClientReportResult res, Action<string> L, CancellationToken ct)
+        ClientReportResult res, Action<string> log, CancellationToken ct)
     {
         if (await browser.EnsureOnReportsAsync(ct) == PageState.Failed)
             throw new ReportBrowserException("Δεν φόρτωσαν οι Μηνιαίες Αναφορές");
@@ -104,15 +104,15 @@ public static class MonthlyReportRunner
         if (yearOpt is null)
         {
             res.Errors.Add($"{year}: δεν διαβάστηκε η λίστα ετών");
-            L($"Δεν διαβάστηκε η λίστα ετών για {year}");
+            log($"Δεν διαβάστηκε η λίστα ετών για {year}");
             return;
         }
         await browser.SelectYearAsync(yearOpt, ct);
 
-        var months_ = await browser.GetMonthOptionsAsync(ct) ?? Array.Empty<SelectOption>();
+        var monthOptions = await browser.GetMonthOptionsAsync(ct) ?? Array.Empty<SelectOption>();
         // Non-numeric values are dropped, and duplicate months keep their first option. A value
         // like "02" parses to 2, which matches ym.Month.
-        var byMonth = months_.Where(o => int.TryParse(o.Plain, out _)).GroupBy(o => int.Parse(o.Plain)).ToDictionary(g => g.Key, g => g.First());
+        var byMonth = monthOptions.Where(o => int.TryParse(o.Plain, out _)).GroupBy(o => int.Parse(o.Plain)).ToDictionary(g => g.Key, g => g.First());
 
         foreach (var ym in months)
         {
@@ -129,12 +129,12 @@ public static class MonthlyReportRunner
                 if (!await browser.HasDigitalFileAsync(ct))
                 {
                     res.NoFile.Add(ym);
-                    L($"Κανένα αρχείο για {ym}");
+                    log($"Κανένα αρχείο για {ym}");
                     continue;
                 }
                 var path = ReportPaths.PdfPath(root, client.Name, ym);
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                L($"Λήψη {ym}…");
+                log($"Λήψη {ym}…");
                 await browser.DownloadDigitalFileAsync(path, ct);
                 // A month is counted as downloaded before the page check. If that check then
                 // fails, the month appears in both Downloaded and Errors.
@@ -148,7 +148,7 @@ public static class MonthlyReportRunner
             catch (Exception ex)
             {
                 res.Errors.Add($"{ym}: {ex.Message}");
-                L($"Σφάλμα στη λήψη {ym}: {ex.Message}");
+                log($"Σφάλμα στη λήψη {ym}: {ex.Message}");
             }
         }
     }
