@@ -16,8 +16,7 @@ public sealed class AadeDebtsClient : TaxisnetSession
     internal async Task PrepareAsync(CancellationToken ct)
     {
         // Προστατευμένη αρχική σελίδα και σελίδα εισόδου, πριν από τις σελίδες οφειλών.
-        await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get,
-            "https://www1.aade.gr/taxisnet/mytaxisnet/protected/home.htm"), ct);
+        await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get, AadeDebts.Home), ct);
         await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get, LoginEntryUrl), ct);
         // Μένουν μόνο τα cookies της πύλης, μαζί με δύο που ορίζουμε εμείς.
         var jar = _jar.Filter(n =>
@@ -53,9 +52,7 @@ public sealed class AadeDebtsClient : TaxisnetSession
         // partial result.
         if (!await LoginAsync(client.TaxisUsername.Trim(), client.TaxisPassword.Trim(), ct))
         {
-            throw new DebtsException(
-                "Η άντληση σταμάτησε στην διαδικασία σύνδεσης. " +
-                "Ελέγξτε την ορθότητα των στοιχείων σύνδεσης TAXIS.");
+            throw new DebtsException(AadeDebts.MsgLogin);
         }
         await PrepareAsync(ct);
         var result = new DebtsResult();
@@ -64,10 +61,8 @@ public sealed class AadeDebtsClient : TaxisnetSession
         // 100.
         foreach (var (pct, msg, url, regulated) in new (int, string, string, bool)[]
                  {
-                     (25, "Βήμα 2 από 3: Άντληση στοιχείων εκτός ρύθμισης...",
-                         "https://www1.aade.gr/taxisnet/info/protected/displayDebtInfoAndPay.htm", false),
-                     (60, "Βήμα 3 από 3: Άντληση στοιχείων εντός ρύθμισης...",
-                         "https://www1.aade.gr/taxisnet/info/protected/displayArrangementInfoAndPay.htm", true),
+                     (25, "Βήμα 2 από 3: Άντληση στοιχείων εκτός ρύθμισης...", AadeDebts.UrlUnregulated, false),
+                     (60, "Βήμα 3 από 3: Άντληση στοιχείων εντός ρύθμισης...", AadeDebts.UrlRegulated, true),
                  })
         {
             ct.ThrowIfCancellationRequested();

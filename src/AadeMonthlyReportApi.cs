@@ -147,8 +147,7 @@ public sealed class AadeMonthlyReportApi : TaxisnetSession
     private async Task<string> GetTokenAsync(CancellationToken ct)
     {
         // The token itself is fetched without a token, through SendFollowAsync directly.
-        var (r, body, _) = await SendFollowAsync(
-                        new HttpRequestMessage(HttpMethod.Get, ReportsUrl + "webresources/monthlyreport/getToken"), ct);
+        var (r, body, _) = await SendFollowAsync(new HttpRequestMessage(HttpMethod.Get, Api + "getToken"), ct);
         if (!r.IsSuccessStatusCode)
             throw new AadeApiException($"Η ΑΑΔΕ δεν έδωσε token (HTTP {(int)r.StatusCode})");
         try { return ParseToken(body); }

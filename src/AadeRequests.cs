@@ -30,7 +30,7 @@ public sealed class AadeRequest
     /// This is an exact match after trimming. Any other wording or letter case counts as not
     /// answered.
     /// </summary>
-    public bool IsAnswered => Status.Trim() == "Απαντημένο";
+    public bool IsAnswered => Status.Trim() == AadeRequestsClient.Answered;
 }
 
 /// <summary>

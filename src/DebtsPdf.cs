@@ -204,8 +204,7 @@ public static class DebtsPdf
                              rows.All(r => !r.TryGetValue(col, out string? v) || v.Length == 0 ||
                                            System.Text.RegularExpressions.Regex.IsMatch(v, @"^-?[\d.]+(,\d+)?$"));
                 string s = col == cols[0] ? "ΣΥΝΟΛΑ" :
-                    isSum ? rows.Sum(r => AadeDebts.ParseNumber(r.GetValueOrDefault(col)))
-                                .ToString("#,##0.00", System.Globalization.CultureInfo.GetCultureInfo("el-GR")) : "";
+                    isSum ? Keao.Format(rows.Sum(r => AadeDebts.ParseNumber(r.GetValueOrDefault(col)))) : "";
                 t.Cell().Border(0.5f).Background(Smoke).Padding(2).Text(s).FontSize(7).Bold();
             }
         });
@@ -400,7 +399,7 @@ public static class DebtsPdf
             {
                 row.ConstantItem(62, Unit.Millimetre).Column(left =>
                 {
-                    left.Item().Background(Smoke).Padding(2).Text($"{(s.Type.Length > 0 ? s.Type : "Ρύθμιση")}").Bold();
+                    left.Item().Background(Smoke).Padding(2).Text(s.Type.Length > 0 ? s.Type : "Ρύθμιση").Bold();
                     foreach (var (k, v) in new[] { ("Αρ - Ημ/νία Απόφασης", s.Decision), ("Κύρια Εισφορά", Keao.Format(s.Main)),
                         ("Πρόσθετα Τέλη", Keao.Format(s.Extra)), ("Τόκος", Keao.Format(s.Interest)), ("Κατάσταση", s.Status),
                         ("Τελευταία Δόση", s.LastDue) })

@@ -26,11 +26,11 @@ public static class DocService
         // client's own expenses; received ones for Both and ExpensesOnly. A side that is not
         // fetched stays an empty page list.
         progress?.Report($"{client.Name}: έσοδα…");
-        var transmitted = await api.RequestAllAsync("RequestTransmittedDocs", from, to, ct, progress);
+        var transmitted = await api.RequestAllAsync(MyDataClient.EndpointTransmitted, from, to, ct, progress);
         if (sides != FetchSides.IncomeOnly)
         {
             progress?.Report($"{client.Name}: έξοδα…");
-            received = await api.RequestAllAsync("RequestDocs", from, to, ct, progress);
+            received = await api.RequestAllAsync(MyDataClient.EndpointReceived, from, to, ct, progress);
         }
         var result = Build(client, from, to, transmitted, received);
         // Each partial result holds only its own side, so Merge can put the two back together.

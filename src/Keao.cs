@@ -30,8 +30,7 @@ public static class Keao
     /// Same text as MsgErr, with the failing step appended in parentheses so the stage can be told
     /// apart.
     /// </summary>
-    public static string Err(string step) =>
-        $"Αντιμετωπίστηκε πρόβλημα κατά την άντληση των δεδομένων. Ελέγξτε το λογαριασμό σας από το μενού e-Υπηρεσίες → Ι.Κ.Α. → Ηλεκτρονική Καρτέλα Οφειλέτη κι επαναλάβετε την διαδικασία. ({step})";
+    public static string Err(string step) => $"{MsgErr} ({step})";
     public const string MsgErr =
         "Αντιμετωπίστηκε πρόβλημα κατά την άντληση των δεδομένων. Ελέγξτε το λογαριασμό σας από το μενού e-Υπηρεσίες → Ι.Κ.Α. → Ηλεκτρονική Καρτέλα Οφειλέτη κι επαναλάβετε την διαδικασία.";
 

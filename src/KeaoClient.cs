@@ -107,9 +107,8 @@ public sealed class KeaoClient : TaxisnetSession
         // AMKA required, and it is sent only for that role.
         bool employer = c.Ame.Trim().Length > 0;
         if (!employer && c.Amka.Trim().Length == 0)
-            throw new KeaoException("Δεν υπάρχεί αποθηκευμένος Α.Μ.Κ.Α. στα Στοιχεία του Υπόχρεου. Παρακαλούμε ενημερώστε τα στοιχεία του και επαναλάβετε τη διαδικασία");
-        var gate = await GetAsync("https://services.e-efka.gov.gr/ssp.commonservices.home/views/secure/index.xhtml",
-            "σελίδα σύνδεσης e-ΕΦΚΑ", ct);
+            throw new KeaoException(Keao.MsgNoAmka);
+        var gate = await GetAsync(Keao.Index, "σελίδα σύνδεσης e-ΕΦΚΑ", ct);
         var doc = Keao.Doc(gate);
         if (employer)
         {
@@ -128,8 +127,7 @@ public sealed class KeaoClient : TaxisnetSession
         }
 
         // ΓΓΠΣ
-        string govPage = await PostFormAsync(
-            "https://oauth2.gsis.gr/oauth2server/j_spring_security_check",
+        string govPage = await PostFormAsync(Keao.GsisLogin,
             new Dictionary<string, string>
             {
                 ["j_username"] = c.TaxisUsername.Trim(),
@@ -138,10 +136,10 @@ public sealed class KeaoClient : TaxisnetSession
         // If the response still contains the password field, the login form came back and the
         // credentials were rejected.
         if (Keao.ById(Keao.Doc(govPage), "j_password") != null)
-            throw new KeaoException("Λάθος στοιχεία σύνδεσης");
+            throw new KeaoException(Keao.MsgLogin);
 
         // έγκριση OAuth· η φόρμα επιλογής ρόλου από την απάντηση της έγκρισης ή της σύνδεσης
-        var approved = await PostFormAsync("https://oauth2.gsis.gr/oauth2server/oauth/authorize",
+        var approved = await PostFormAsync(Keao.GsisAuthorize,
             new Dictionary<string, string> { ["user_oauth_approval"] = "true", ["scope.read"] = "true" },
             "έγκριση ΓΓΠΣ", ct);
         string roleUrl = Keao.FormAction(approved, "kc-form-select-role");
@@ -165,7 +163,7 @@ public sealed class KeaoClient : TaxisnetSession
         var panel = Keao.ById(Keao.Doc(page), "viewsPanel");
         // Success of the role step is recognised only by the welcome text inside viewsPanel.
         if (panel == null || !panel.InnerText.Contains("Καλώς ήρθατε"))
-            throw new KeaoException("Λάθος στοιχεία σύνδεσης");
+            throw new KeaoException(Keao.MsgLogin);
         // This is set last. LogoutAsync does nothing while it is empty, so a failed login never
         // triggers a logout.
         _keaoUrl = Keao.KeaoLink(page)
@@ -266,8 +264,7 @@ public sealed class KeaoClient : TaxisnetSession
                 // loaded.
                 if (i > 0)
                 {
-                    string fresh = await GetAsync(_keaoUrl, "σελίδα ΚΕΑΟ", ct);
-                    listHtml = fresh;
+                    listHtml = await GetAsync(_keaoUrl, "σελίδα ΚΕΑΟ", ct);
                     postUrl = Keao.FormAction(listHtml, "amoForm");
                 }
                 if (await AgencyAsync(postUrl, listHtml, agency, selectId, ct))
@@ -440,7 +437,7 @@ public sealed class KeaoClient : TaxisnetSession
         fs.Add(new("jakarta.faces.partial.event", "tabChange"));
         fs.Add(new("debtorTransForm:mainTabView_contentLoad", "true"));
         fs.Add(new("debtorTransForm:mainTabView_newTab",
-            $"{"debtorTransForm:mainTabView"}:tab{i + 1}"));
+            $"debtorTransForm:mainTabView:tab{i + 1}"));
         fs.Add(new("debtorTransForm:mainTabView_tabindex", i.ToString()));
         fs.Add(new("debtorTransForm:mainTabView_activeIndex", i.ToString()));
         fs.Add(new("debtorTransForm", "debtorTransForm"));

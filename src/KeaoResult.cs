@@ -38,7 +38,7 @@ public sealed class KeaoResult
                         ["Φορέας"] = a.Title, ["Κλάδος"] = c.Branch,
                         ["Ημ/νία Έκδοσης"] = c.Date, ["Παραστατικό"] = c.Document,
                         ["Βεβαίωση"] = c.Certification,
-                        ["Υπόλοιπο"] = AadeDebts.Fmt(c.PdfBalance).Replace(" €", ""),
+                        ["Υπόλοιπο"] = Keao.Format(c.PdfBalance),
                     }
                 });
             // Only active settlements become rows.
@@ -51,7 +51,7 @@ public sealed class KeaoResult
                     Columns = new()
                     {
                         ["Φορέας"] = a.Title, ["Απόφαση"] = p.Decision, ["Κατάσταση"] = p.Status,
-                        ["Συνολικό Υπόλοιπο"] = AadeDebts.Fmt(p.Remaining).Replace(" €", ""),
+                        ["Συνολικό Υπόλοιπο"] = Keao.Format(p.Remaining),
                     },
                     Installments = p.Installments.Select(i => new Dictionary<string, string>
                     {
