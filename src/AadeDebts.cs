@@ -268,7 +268,7 @@ public static class AadeDebts
         // Without a form named or identified as form1, the whole document is searched.
         var root = doc.DocumentNode.Descendants("form")
                        .FirstOrDefault(f => f.GetAttributeValue("name", "") == "form1" || f.GetAttributeValue("id", "") == "form1")
-                   ?? (HtmlNode)doc.DocumentNode;
+                   ?? doc.DocumentNode;
         var targets = labels.ToHashSet();
         foreach (var td in root.Descendants("td").Where(t => HasClass(t, "wintxtB10nowrap") && targets.Contains(Text(t))))
         {

@@ -90,8 +90,8 @@ public sealed class AadeMonthlyReportApi : TaxisnetSession
         using var doc = JsonDocument.Parse(json);
         // The token is the first property value, whatever its name. A root that is not an object
         // leaves an Undefined value, and that ends in AadeApiException.
-        var v = (doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.EnumerateObject().Select(p => p.Value).FirstOrDefault() : default)!;
-        string t = v.ValueKind == JsonValueKind.String ? v.GetString()! : v.ValueKind == JsonValueKind.Undefined ? null! : v.ToString();
+        var v = (doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.EnumerateObject().Select(p => p.Value).FirstOrDefault() : default);
+        string? t = v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Undefined ? null : v.ToString();
         if (string.IsNullOrWhiteSpace(t)) throw new AadeApiException("Η ΑΑΔΕ δεν έδωσε token");
         // Quotes are stripped because the decoded token may itself be a JSON string.
         return Base64Url.Decode(t).Replace("\"", "");          // e.g. 58fa8a58-c366-4736-7476-531440a0d0db
@@ -139,7 +139,7 @@ public sealed class AadeMonthlyReportApi : TaxisnetSession
     private HttpRequestMessage JsonPost(string action, string json)
     {
         // The body is the base64url text of the JSON, even though the content type says JSON.
-        var content = new StringContent(Base64Url.Encode(json), System.Text.Encoding.UTF8);
+        var content = new StringContent(Base64Url.Encode(json), Encoding.UTF8);
         content.Headers.ContentType = MediaTypeHeaderValue.Parse("application/json;charset=utf-8");
         return new HttpRequestMessage(HttpMethod.Post, Api + action) { Content = content };
     }

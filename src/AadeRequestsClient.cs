@@ -51,7 +51,7 @@ public sealed class AadeRequestsClient : TaxisnetSession
         {
             // The last path segment names the call in the error, e.g. ".../api/amsmsg/getUser"
             // gives "getUser".
-            string? step = url[(url.LastIndexOf('/') + 1)..];
+            string step = url[(url.LastIndexOf('/') + 1)..];
             throw new AadeApiException($"Η ΑΑΔΕ απάντησε με σφάλμα (HTTP {code}) στο {step}");
         }
         try

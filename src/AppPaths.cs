@@ -12,35 +12,35 @@ public sealed class AppPaths
     {
         // Only null selects the default under ApplicationData. An empty string is kept as the
         // root.
-        Root = root ?? System.IO.Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MyDataDocs");
+        Root = root ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MyDataDocs");
     }
 
-    public string ClientsFile => System.IO.Path.Combine(Root, "clients.json");
-    public string SettingsFile => System.IO.Path.Combine(Root, "settings.json");
-    public string AfmCacheFile => System.IO.Path.Combine(Root, "afm_names.json");
-    public string RequestsFile => System.IO.Path.Combine(Root, "requests.json");
-    public string DebtsFile => System.IO.Path.Combine(Root, "debts.json");
-    public string SentLogFile => System.IO.Path.Combine(Root, "sent.json");
-    public string LicenseFile => System.IO.Path.Combine(Root, "license.lic");
+    public string ClientsFile => Path.Combine(Root, "clients.json");
+    public string SettingsFile => Path.Combine(Root, "settings.json");
+    public string AfmCacheFile => Path.Combine(Root, "afm_names.json");
+    public string RequestsFile => Path.Combine(Root, "requests.json");
+    public string DebtsFile => Path.Combine(Root, "debts.json");
+    public string SentLogFile => Path.Combine(Root, "sent.json");
+    public string LicenseFile => Path.Combine(Root, "license.lic");
 
     /// <summary>Where the debt PDFs are saved.</summary>
-    public string DebtsPdfFolder => System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "Οφειλές ΑΑΔΕ");
+    public string DebtsPdfFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Οφειλές ΑΑΔΕ");
 
     /// <summary>
     /// Evaluated on every access, so logging moves to a new file each calendar month.
     /// </summary>
-    public string LogFile => System.IO.Path.Combine(Root, "logs", $"log_{System.DateTime.Now:yyyyMM}.txt");
+    public string LogFile => Path.Combine(Root, "logs", $"log_{DateTime.Now:yyyyMM}.txt");
 
     /// <summary>The WebView2 user-data folder.</summary>
-    public string WebViewDataFolder => System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
-        System.IO.Path.GetFileName(System.IO.Path.TrimEndingDirectorySeparator(Root)),
+    public string WebViewDataFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.GetFileName(Path.TrimEndingDirectorySeparator(Root)),
         "WebView2");
 
     /// <summary>Default place exports are written when the user has not chosen a folder.</summary>
-    public string DefaultExportFolder => System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
+    public string DefaultExportFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         "myDATA Παραστατικά");
 }

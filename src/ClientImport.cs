@@ -172,8 +172,8 @@ public static class ClientImport
                         // "12345678901" and not exponent notation. Below this bound a double still
                         // holds every integer exactly.
                         txt = d == Math.Floor(d) && Math.Abs(d) < 1e15
-                            ? ((long)d).ToString(System.Globalization.CultureInfo.InvariantCulture)
-                            : d.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            ? ((long)d).ToString(CultureInfo.InvariantCulture)
+                            : d.ToString(CultureInfo.InvariantCulture);
                     }
                     else txt = cell.GetString();
                     // Μόνο αλλαγές γραμμής στο τέλος (Windows CRLF)· ο κενός χαρακτήρας ΔΕΝ κόβεται.

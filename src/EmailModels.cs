@@ -184,11 +184,11 @@ public sealed class OutgoingEmail
 /// <summary>Αποστολή email με MailKit.</summary>
 public static class Mailer
 {
-    public static System.Collections.Generic.List<string> ParseAddresses(string? text) =>
-        (text ?? "").Split([',', ';', ' ', '\n', '\r', '\t'], System.StringSplitOptions.RemoveEmptyEntries)
+    public static List<string> ParseAddresses(string? text) =>
+        (text ?? "").Split([',', ';', ' ', '\n', '\r', '\t'], StringSplitOptions.RemoveEmptyEntries)
                     .Select(x => x.Trim())
                     .Where(x => x.Contains('@') && x.IndexOf('@') > 0 && x.LastIndexOf('.') > x.IndexOf('@'))
-                    .Distinct(System.StringComparer.OrdinalIgnoreCase)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
     public static MimeKit.MimeMessage Build(EmailSettings s, OutgoingEmail e)
@@ -205,7 +205,7 @@ public static class Mailer
 
         var b = new MimeKit.BodyBuilder { TextBody = e.Body };
         // Attachment paths whose file does not exist are skipped without notice.
-        foreach (var f in e.Attachments.Where(System.IO.File.Exists))
+        foreach (var f in e.Attachments.Where(File.Exists))
             b.Attachments.Add(f);
         m.Body = b.ToMessageBody();
         return m;
@@ -214,13 +214,11 @@ public static class Mailer
     /// <summary>
     /// Στέλνει όλα τα επιλεγμένα σε μία σύνδεση. Επιστρέφει αυτά που πήγαν και τα λάθη.
     /// </summary>
-    public static async System.Threading.Tasks.Task<(System.Collections.Generic.List<OutgoingEmail> Sent,
-        System.Collections.Generic.List<string> Errors)> SendAsync(
-        EmailSettings s, System.Collections.Generic.IEnumerable<OutgoingEmail> emails,
-        System.IProgress<string>? progress, System.Threading.CancellationToken ct)
+    public static async Task<(List<OutgoingEmail> Sent, List<string> Errors)> SendAsync(
+        EmailSettings s, IEnumerable<OutgoingEmail> emails, IProgress<string>? progress, CancellationToken ct)
     {
-        var sent = new System.Collections.Generic.List<OutgoingEmail>();
-        var errors = new System.Collections.Generic.List<string>();
+        var sent = new List<OutgoingEmail>();
+        var errors = new List<string>();
 
         // A single connection and login serve the whole batch.
         using var smtp = new MailKit.Net.Smtp.SmtpClient();
@@ -245,7 +243,7 @@ public static class Mailer
                 await smtp.SendAsync(Build(s, e), ct);
                 sent.Add(e);
             }
-            catch (System.Exception ex) when (ex is not System.OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A failure on one message is recorded as "client: message" and the loop
                 // continues. Cancellation is excluded so that it still propagates.
@@ -259,13 +257,13 @@ public static class Mailer
     }
 
     /// <summary>Κατανοητά μηνύματα αντί για stack trace.</summary>
-    public static string Friendly(System.Exception ex) => ex switch
+    public static string Friendly(Exception ex) => ex switch
     {
         MailKit.Security.AuthenticationException =>
             "Λάθος χρήστης ή κωδικός email. Στο Gmail χρειάζεται «κωδικός εφαρμογής», όχι ο κανονικός κωδικός.",
         MailKit.Security.SslHandshakeException =>
             "Πρόβλημα ασφαλούς σύνδεσης (SSL). Δοκίμασε θύρα 587 με STARTTLS ή 465 με SSL.",
-        System.Net.Sockets.SocketException =>
+        SocketException =>
             "Δεν βρέθηκε ο server email ή η θύρα είναι κλειστή.",
         _ => ex.Message,
     };
@@ -297,13 +295,13 @@ public static class EmailComposer
 
     /// <summary>Email οφειλών ενός πελάτη. <paramref name="onlyNew"/> μόνο τα καινούρια.</summary>
     public static OutgoingEmail? Debts(AppSettings s, ClientInfo c,
-        DebtsResult? r, string? pdfPath, bool onlyNew, Core.SentLog log) =>
+        DebtsResult? r, string? pdfPath, bool onlyNew, SentLog log) =>
         Debts(s, c, r, null, pdfPath is null ? [] : [pdfPath], onlyNew, log, null);
 
     /// <summary>Ως άνω, με ΚΕΑΟ και πολλαπλά PDF. Μία επιστολή ανά πελάτη.</summary>
     public static OutgoingEmail? Debts(AppSettings s, ClientInfo c, DebtsResult? aade,
-        KeaoResult? keao, System.Collections.Generic.IEnumerable<string> pdfs,
-        bool onlyNew, Core.SentLog log, string? templateId = null)
+        KeaoResult? keao, IEnumerable<string> pdfs,
+        bool onlyNew, SentLog log, string? templateId = null)
     {
         // AADE debts come first, then KEAO debts; this order is kept in the list.
         var all = (aade?.All ?? Enumerable.Empty<DebtItem>())
@@ -330,7 +328,7 @@ public static class EmailComposer
             ["ΑΦΜ"] = c.Afm,
             ["Σύνολο"] = AadeDebts.Fmt(total),
             ["Λίστα"] = listed.Count == 0 ? "Δεν υπάρχουν οφειλές." : string.Join("\n", listed.Select(DebtLine)),
-            ["Περίοδος"] = (aade?.FetchedAt ?? keao?.FetchedAt ?? System.DateTime.Now).ToString("dd/MM/yyyy"),
+            ["Περίοδος"] = (aade?.FetchedAt ?? keao?.FetchedAt ?? DateTime.Now).ToString("dd/MM/yyyy"),
             ["Λογιστής"] = Accountant(s),
         };
         // LogKeys hold only the debts listed in this email, so unlisted debts stay "not sent".

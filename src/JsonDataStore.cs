@@ -29,7 +29,7 @@ public sealed class JsonDataStore<T> where T : new()
             // A missing file, or one holding JSON null, gives a fresh instance.
             return JsonFile.Read<T>(_path) ?? new T();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // Do not move the unreadable file aside here: that lets a later Load/Save treat it as a
             // legitimately empty store and overwrite or "rebuild" over the evidence.
@@ -47,13 +47,13 @@ public sealed class JsonDataStore<T> where T : new()
         // Throws instead of writing while the last Load failed, so the unread file stays
         // untouched.
         if (_unreadable)
-            throw new System.IO.IOException(
-                "Το αρχείο " + System.IO.Path.GetFileName(_path) +
+            throw new IOException(
+                "Το αρχείο " + Path.GetFileName(_path) +
                 " δεν διαβάστηκε, οπότε δεν γράφεται από πάνω. Έλεγξέ το ή μετονόμασέ το.");
         // Copied before writing, so the .bak always holds the previous file. If the write fails,
         // both the original and the .bak remain.
-        if (System.IO.File.Exists(_path))
-            System.IO.File.Copy(_path, _path + ".bak", overwrite: true);
+        if (File.Exists(_path))
+            File.Copy(_path, _path + ".bak", overwrite: true);
         JsonFile.Write(_path, value);
     }
 }
@@ -64,20 +64,20 @@ internal static class JsonFile
 
     public static T? Read<T>(string path)
     {
-        if (!System.IO.File.Exists(path))
+        if (!File.Exists(path))
             return default;
-        string json = System.IO.File.ReadAllText(path);
+        string json = File.ReadAllText(path);
         // Malformed JSON throws here. Load catches that and marks the store unreadable.
         return JsonSerializer.Deserialize<T>(json, Opts);
     }
 
     public static void Write<T>(string path, T value)
     {
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // A crash mid-write leaves only the .tmp file. The target is replaced only by the final
         // Move.
         string tmp = path + ".tmp";
-        System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(value, Opts));
-        System.IO.File.Move(tmp, path, overwrite: true);
+        File.WriteAllText(tmp, JsonSerializer.Serialize(value, Opts));
+        File.Move(tmp, path, overwrite: true);
     }
 }

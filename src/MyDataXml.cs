@@ -76,7 +76,7 @@ public static class MyDataXml
             // Entries without invoiceMark are dropped. A missing cancellation mark is stored as
             // "?". A repeated mark keeps the last value.
             if (!string.IsNullOrEmpty(mark))
-                page.Cancellations[mark] = string.IsNullOrEmpty(cm) ? "?" : cm!;
+                page.Cancellations[mark] = string.IsNullOrEmpty(cm) ? "?" : cm;
         }
         return page;
     }
@@ -86,7 +86,7 @@ public static class MyDataXml
         string n = root.Name.LocalName;
         // Only these root names are checked. A root of another name, or one with no non-empty
         // message or code, is parsed as a page.
-        if (n == "ResponseDoc" || n == "ResponseType" || root.Name.LocalName == "response")
+        if (n == "ResponseDoc" || n == "ResponseType" || n == "response")
         {
             var msgs = root.Descendants()
                 .Where(e => e.Name.LocalName == "message")

@@ -6,7 +6,7 @@ public sealed class SentLog
     public List<SentEntry> Entries { get; set; } = new();
 
     /// <summary>True if that client already got an e-mail logged under that key.</summary>
-    public bool WasSent(System.Guid clientId, string key) =>
+    public bool WasSent(Guid clientId, string key) =>
         Entries.Any(e => e.ClientId == clientId && e.Keys.Contains(key));
 
     /// <summary>
@@ -15,7 +15,7 @@ public sealed class SentLog
     /// </summary>
     public void Add(OutgoingEmail e) => Entries.Add(new SentEntry
     {
-        At = System.DateTime.Now,
+        At = DateTime.Now,
         ClientId = e.ClientId,
         ClientName = e.ClientName,
         Kind = e.Kind,
