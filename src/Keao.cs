@@ -294,7 +294,7 @@ public static class Keao
     /// </summary>
     public static void ApplyRules(KeaoAgency a)
     {
-        // Α) "Εφάπαξ/Κυρίως Οφειλή": Κύριο ίσο με το Υπόλοιπο της χρέωσης και Οφειλή με ίδια κατάληξη
+        // "Εφάπαξ/Κυρίως Οφειλή": Κύριο ίσο με το Υπόλοιπο της χρέωσης και Οφειλή με ίδια κατάληξη
         foreach (var ch in a.Charges)
         {
             // A charge with an empty Document is never matched, since every string ends with "".
@@ -304,7 +304,7 @@ public static class Keao
             ch.ExtraFromCurrent = cu?.Extra ?? 0m;
         }
 
-        // Γ) Κύριο Οφειλόμενο & Τόκοι ανά δόση (ανάλυση της "Επερχόμενης Δόσης" με ίδια απόφαση και λήξη)
+        // Κύριο Οφειλόμενο & Τόκοι ανά δόση (ανάλυση της "Επερχόμενης Δόσης" με ίδια απόφαση και λήξη)
         foreach (var s in a.Settlements)
         {
             foreach (var inst in s.Installments)
